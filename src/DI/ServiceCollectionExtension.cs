@@ -1,0 +1,46 @@
+using RENRILIO.CoreLib.Services;
+using RENRILIO.CoreLib.Services.Interfaces;
+using RENRILIO.CoreLib.Services.Repositories;
+using Microsoft.Extensions.DependencyInjection;
+using SM.Measurer;
+
+namespace RENRILIO.CoreLib.DI
+{
+    /// <summary>
+    /// Registers the RENRILIO reader, writer, repository, settings and measurer provider as singletons.
+    /// </summary>
+    public static class ServiceCollectionExtension
+    {
+        public static IServiceCollection AddRENRILIO(this IServiceCollection services)
+        {
+            var tarantoolConnectionString = System.Environment.GetEnvironmentVariable("TARANTOOL_CNNSTR");
+            var mongoDBConnectionString = System.Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
+
+            // The null-forgiving operators only silence warnings; unset variables still pass null
+            // through.
+            return AddRENRILIO(services, tarantoolConnectionString!, mongoDBConnectionString!);
+
+        }
+
+        public static IServiceCollection AddRENRILIO(this IServiceCollection services, string tarantoolConnectionString, string mongoDBConnectionString)
+        {
+            // Class maps are set up before Create so the factory works with them already in place.
+            RENRILIOFactory.MapClassesIfNeed();
+            services.AddSingleton<RENRILIOFactory>();
+
+            // Reader, writer and repository are built once, at registration time, so connection
+            // problems surface here rather than on first resolve.
+            var (reader, writer, measurMenager) = RENRILIOFactory.Create(tarantoolConnectionString, mongoDBConnectionString, true, null);
+            services.AddSingleton(reader);
+            services.AddSingleton(writer);
+
+            // The repository shares the measurer from Create, so both report through the same
+            // IMeasurerProvider.
+            RENRILIORecordsRepository repos = RENRILIOFactory.CreateRepo(tarantoolConnectionString, mongoDBConnectionString, measurMenager);
+            services.AddSingleton(repos);
+            services.AddSingleton(new RENRILIOFactory.Settings(tarantoolConnectionString, mongoDBConnectionString));
+            services.AddSingleton<IMeasurerProvider>(measurMenager);
+            return services;
+        }
+    }
+}

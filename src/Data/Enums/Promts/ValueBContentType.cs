@@ -1,0 +1,13 @@
+namespace RENRILIO.CoreLib.Data.Enums.Promts
+{
+
+    public enum ValueBContentType : byte
+    {
+        /// <summary>
+        /// NoContent is zero, so a default value means no content.
+        /// </summary>
+        NoContent = 0,
+        Double = 1,
+        Unit = 2
+    }
+}

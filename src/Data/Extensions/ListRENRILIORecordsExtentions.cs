@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using RENRILIO.CoreLib.Data;
+
+namespace RENRILIO.CoreLib.Data.Extensions
+{
+    internal static class ListRENRILIORecordsExtentions
+    {
+        /// <summary>
+        /// Removes every record whose Type code is 30 or above.
+        /// </summary>
+        public static void RemoveAssistantRecords(this List<RENRILIORecord> records)
+            => records.RemoveAll(r => ((long)r.Type) >= 30);
+    }
+}

@@ -1,0 +1,20 @@
+using RENRILIO.CoreLib.Data;
+using RENRILIO.CoreLib.Models;
+using MongoDB.Bson.Serialization.Attributes;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+
+
+namespace RENRILIO.CoreLib.EventBus
+{
+    public class RENRILIORecordsTreeFilter
+    {
+        [BsonId]
+        public Guid FilterId { get; set; }
+        [BsonRepresentation(MongoDB.Bson.BsonType.String)]
+        public ulong OwnerId { get; set; }
+        [BsonSerializer(typeof(RENRILIOId.SerilizerIEnumerable))]
+        public HashSet<RENRILIOId> Entities { get; set; } = new HashSet<RENRILIOId>();
+    }
+}
