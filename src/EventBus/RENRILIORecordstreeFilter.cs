@@ -11,10 +11,11 @@ namespace RENRILIO.CoreLib.EventBus
     public class RENRILIORecordsTreeFilter
     {
         [BsonId]
+        [BsonGuidRepresentation(MongoDB.Bson.GuidRepresentation.Standard)]
         public Guid FilterId { get; set; }
         [BsonRepresentation(MongoDB.Bson.BsonType.String)]
         public ulong OwnerId { get; set; }
         [BsonSerializer(typeof(RENRILIOId.SerilizerIEnumerable))]
-        public HashSet<RENRILIOId> Entities { get; set; } = new HashSet<RENRILIOId>();
+        public IEnumerable<RENRILIOId> Entities { get; set; } = new HashSet<RENRILIOId>();
     }
 }

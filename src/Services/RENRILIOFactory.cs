@@ -184,7 +184,7 @@ namespace RENRILIO.CoreLib.Services
         {
             switch (GlobalSwitcher)
             {
-                case RENRILIORecordsRepository.RepoType.Tarantool:
+                case RENRILIORecordsRepository.RepoType.Common:
                     var mongo = new MongoClient(mongoCnnStr);
 
                     MapClassesIfNeed();

@@ -40,7 +40,7 @@ namespace RENRILIO.CoreLib.Services
             {
                 _logger?.LogDebug(id, "{patientId} {timestamp} {feelProtos} {headerOnly}", patientId, timestamp, feelProtos, headerOnly);
                 // headerOnly picks the repository function that returns headers only.
-                return await _renriLioRecordsRepository.GetPatientMask(patientId, timestamp, headerOnly ? GetPatientMaskFuncNames.get_pat_mask_header : GetPatientMaskFuncNames.get_pat_mask, feelProtos);
+                return await _renriLioRecordsRepository.GetPatientMask(patientId, timestamp, headerOnly ? GetPatientMaskFuncNames.get_pat_mask_router_headers : GetPatientMaskFuncNames.get_pat_mask_router, feelProtos);
             }
             catch (Exception ex)
             {
@@ -392,7 +392,7 @@ namespace RENRILIO.CoreLib.Services
         }
 
 
-        public async Task<List<(RENRILIOId entityId, bool haveRecord)>> CheckPatientsEntities(ulong patientId, IEnumerable<RENRILIOId> entitiesIds, RENRILIODataStatus? status)
+        public async Task<List<(RENRILIOId el, bool result)>> CheckPatientsEntities(ulong patientId, IEnumerable<RENRILIOId> entitiesIds, RENRILIODataStatus? status)
         {
             return await _renriLioRecordsRepository.CheckPatientsEntities(patientId, entitiesIds, status);
         }
@@ -408,7 +408,7 @@ namespace RENRILIO.CoreLib.Services
             string result;
             switch (exitType)
             {
-                case AggregationExitType.RENRILIORecordLookupByRootIdProjection:
+                case AggregationExitType.RENRILIORecord:
                     switch (rectangleWidth)
                     {
                         case TimeIntegrationRectangleWidth.Hour:

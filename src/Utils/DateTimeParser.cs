@@ -1,5 +1,4 @@
 using RENRILIO.CoreLib.Data;
-using RENRILIO.CoreLib.Utils.Interfaces;
 using Newtonsoft.Json;
 using System;
 using System.Text.RegularExpressions;

@@ -1,4 +1,3 @@
-using RENRILIO.CoreLib.Utils.Interfaces;
 using System;
 
 namespace RENRILIO.CoreLib.Utils

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using RENRILIO.CoreLib.Data.Hierarchy.Extenstions;
 
 namespace RENRILIO.CoreLib.Data.Extensions
 {

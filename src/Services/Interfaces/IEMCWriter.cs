@@ -1,6 +1,5 @@
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Data.Enums;
-using RENRILIO.CoreLib.Services.Repositories.Tarantool;
 using MongoDB.Bson;
 using ProGaudi.Tarantool.Client;
 using System.Collections.Generic;

@@ -1,10 +1,10 @@
 using RENRILIO.CoreLib.Constants;
-using RENRILIO.CoreLib.CustomExceptions;
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Data.Enums;
 using RENRILIO.CoreLib.Data.Enums.Promts;
 using RENRILIO.CoreLib.Exceptions;
-using RENRILIO.CoreLib.Models;
+using DoctorChart = RENRILIO.CoreLib.Models.DoctorChart;
+using TimeChartPoint = RENRILIO.CoreLib.Models.TimeChartPoint;
 using RENRILIO.CoreLib.Services.Repositories.Enums;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -214,7 +214,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
                         // included.
                         await _box.Call
                             <TarantoolTuple<TarantoolTuple<TarantoolTuple<byte[], byte[], byte[], byte[], byte[], byte[]>, TarantoolTuple<UInt64, UInt64?, UInt64?, UInt64?, Double, Double, Double>, TarantoolTuple<Int64, long>, TarantoolTuple<Int64, byte[], long>, TarantoolTuple<UInt64?, double?, double?, double?, double?, byte[]>>[], byte[][], Int64, UInt64, Double, Int64?>>(
-                            (byHeader ? ReplaceRecordsFuncNames.replace_records_by_header_ids : ReplaceRecordsFuncNames.replace_records).ToString(), TarantoolTuple.Create(records.Where(r => (long)r.Type <= 40).Select(item => item.GetTarantoolTuple()).ToArray(), ids.Select(id => id.ToByteArray()).ToArray(), time.Ticks, autor, RENRILIORecord.GetTime(time), intStatus)).ConfigureAwait(false);
+                            (byHeader ? ReplaceRecordsFuncNames.replace_records_by_headers : ReplaceRecordsFuncNames.replace_records).ToString(), TarantoolTuple.Create(records.Where(r => (long)r.Type <= 40).Select(item => item.GetTarantoolTuple()).ToArray(), ids.Select(id => id.ToByteArray()).ToArray(), time.Ticks, autor, RENRILIORecord.GetTime(time), intStatus)).ConfigureAwait(false);
 
                         await session.CommitTransactionAsync().ConfigureAwait(false);
                     }

@@ -2,12 +2,10 @@ using RENRILIO.CoreLib.Constants;
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Data.Enums;
 using RENRILIO.CoreLib.Exceptions;
-using RENRILIO.CoreLib.Infracstructure;
 using RENRILIO.CoreLib.Services.Repositories.Enums;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using SM.Measurer;
-using SM.Measurer.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -291,7 +289,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
         /// tuple. An id comes back with exists = true only if at least one matching record projects
         /// to that EndId. An empty id list matches nothing and returns an empty list.
         /// </summary>
-        internal override async Task<List<(RENRILIOId entityId, bool exists)>> CheckPatientsEntities(ulong patientId, IEnumerable<RENRILIOId> entitiesIds, RENRILIODataStatus? status = null, bool forceMongo = false)
+        internal override async Task<List<(RENRILIOId, bool)>> CheckPatientsEntities(ulong patientId, IEnumerable<RENRILIOId> entitiesIds, RENRILIODataStatus? status = null, bool forceMongo = false)
         {
             try
             {
