@@ -12,6 +12,7 @@ namespace RENRILIO.CoreLib.Data
     public class RENRILIORecordStatusChangeLog
     {
         [BsonId]
+        [BsonGuidRepresentation(MongoDB.Bson.GuidRepresentation.Standard)]
         public Guid LogId { get; set; }
         [BsonSerializer(typeof(RENRILIOId.Serilizer))]
         public RENRILIOId RecordId { get; set; }

@@ -162,9 +162,8 @@ namespace RENRILIO.CoreLib.Models
                 var finalStartIds = new List<RENRILIOId?>();
                 foreach (var id in StartIds)
                 {
-                    // The error text names EndId even though this loop parses StartIds.
                     if (!Converter.TryParseRENRILIOId(id, out RENRILIOId res))
-                        throw new ArgumentException("Не удалось распарсить строку в RENRILIOId. EndId не корректного формата!!");
+                        throw new ArgumentException("Не удалось распарсить строку в RENRILIOId. StartId не корректного формата!!");
                     finalStartIds.Add(res);
                 }
                 filter = filter &

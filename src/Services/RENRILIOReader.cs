@@ -115,7 +115,7 @@ namespace RENRILIO.CoreLib.Services
           await _renriLioRecordsRepository.GetPatientRecordsForPeriod(patientId, minTime, maxTime, limit, skip, feelProtos, headerOnly);
 
         public async Task<IEnumerable<RENRILIORecord>> GetPatientsActiveRecords(ulong patientId, bool feelProtos = false, bool headerOnly = false) =>
-            await _renriLioRecordsRepository.GetPatientsActiveRecords(patientId, feelProtos, false);
+            await _renriLioRecordsRepository.GetPatientsActiveRecords(patientId, feelProtos, headerOnly);
 
         public async Task<List<RENRILIORecord>> GetRecordsByHeaderExtended(RENRILIOId headerId, GetRecordsByHeaderIdMeasurer measurerConfig = null)
         {

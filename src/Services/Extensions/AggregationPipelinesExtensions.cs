@@ -158,13 +158,13 @@ namespace RENRILIO.CoreLib.Services.Extensions
         }
         /// <summary>
         /// Removes duplicates produced when one record is reached through several groups or
-        /// lookups. It groups on IdForUnwind and keeps the first copy, so the copy kept is
+        /// lookups. It groups on the record Id and keeps the first copy, so the copy kept is
         /// whichever the server meets first.
         /// </summary>
         internal static IAggregateFluent<RENRILIORecordLiteGroupingUnwinded> RENRILIORecordLiteGroupingUnwindedDistinct(this IAggregateFluent<RENRILIORecordLiteGroupingUnwinded> aggregate)
         {
             return aggregate
-                .Group(r => r.Records.IdForUnwind, g => new RENRILIORecordLiteGroupingUnwinded()
+                .Group(r => r.Records.Id, g => new RENRILIORecordLiteGroupingUnwinded()
                 {
                     Records = g.First().Records,
                 });
