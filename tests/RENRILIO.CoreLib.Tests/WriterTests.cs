@@ -111,6 +111,12 @@ namespace RENRILIO.CoreLib.Tests
             Assert.Equal(RENRILIODataStatus.Common, closed.Status);
             Assert.True(closed.CancellationTime < DateTime.MaxValue);
             Assert.Equal(2, (await _mongo.Reader.GetPatientsActiveRecords(patient)).Count());
+
+            // A replacement that cannot be stored leaves the replaced record in force.
+            var clash = MongoFixture.Tree(patient, 30, 34).Skip(1).Single();
+            clash.Id = tree[0].Id;
+            await Assert.ThrowsAsync<MongoDBException>(() => _mongo.Writer.ReplaceRecords(new[] { clash }, new[] { tree[0].Id }, 9, RENRILIODataStatus.Cancelled));
+            Assert.Equal(DateTime.MaxValue, (await _mongo.Reader.GetRecordById(tree[0].Id)).CancellationTime);
         }
 
         [Fact]

@@ -87,18 +87,18 @@ namespace RENRILIO.CoreLib.Services.Repositories
 
                         if (byHeader)
                         {
-                            await _mongoCollection.UpdateManyAsync(Builders<RENRILIORecord>.Filter.In(r => r.HeaderId, ids), update);
+                            await _mongoCollection.UpdateManyAsync(session, Builders<RENRILIORecord>.Filter.In(r => r.HeaderId, ids), update);
                         }
                         else
                         {
-                            await _mongoCollection.UpdateManyAsync(Builders<RENRILIORecord>.Filter.In(r => r.Id, ids), update);
+                            await _mongoCollection.UpdateManyAsync(session, Builders<RENRILIORecord>.Filter.In(r => r.Id, ids), update);
                         }
                     }
                     // The insert is skipped for an empty set because the driver's InsertMany
                     // rejects an empty document list.
                     if (records.Any())
                     {
-                        await _mongoCollection.InsertManyAsync(records);
+                        await _mongoCollection.InsertManyAsync(session, records);
                     }
 
                     await session.CommitTransactionAsync();
