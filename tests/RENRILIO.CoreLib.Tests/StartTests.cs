@@ -44,9 +44,10 @@ namespace RENRILIO.CoreLib.Tests
             Assert.Single(await factory.GetReader().GetRecordsByHeaderId(stored.HeaderId));
             var own = new RENRILIOFactory(new RENRILIOFactory.Settings("tnt", _mongo.ConnectionString), new SM.Measurer.Services.ErsatzMeasurerProvider(), LoggerFactory.Create(_ => { }));
             Assert.Single(await own.GetReader().GetRecordsByHeaderId(stored.HeaderId));
+            await own.GetWriter().AddPatientsData(patient, new BsonDocument("text", "again"), 301);
             var (reader, writer, _) = RENRILIOFactory.Create("tnt", _mongo.ConnectionString, false);
-            await writer.AddPatientsData(patient, new BsonDocument("text", "again"), 301);
-            Assert.Single(await reader.GetPatientsData(patient, 301));
+            await writer.AddPatientsData(patient, new BsonDocument("text", "third"), 301);
+            Assert.Equal(2, (await reader.GetPatientsData(patient, 301)).Count());
         }
 
         [Fact]
