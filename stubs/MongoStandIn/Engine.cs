@@ -52,17 +52,6 @@ namespace MongoStandIn
             }
         }
 
-        public void Reset()
-        {
-            lock (_lock)
-            {
-                _databases.Clear();
-                _transactions.Clear();
-                _committed.Clear();
-                _cursors.Clear();
-            }
-        }
-
         /// <summary>Runs one command and returns its reply; failures become {ok:0, errmsg, code, codeName}.</summary>
         public BsonDocument Run(BsonDocument command, int connectionId)
         {
@@ -101,16 +90,10 @@ namespace MongoStandIn
             {
                 case "hello":
                 case "isMaster":
-                case "ismaster":
                     return Hello(connectionId);
-                case "ping":
-                    return Ok();
                 case "endSessions":
                     EndSessions(cmd);
                     return Ok();
-                case "buildInfo":
-                case "buildinfo":
-                    return Ok(new BsonDocument { { "version", "7.0.0" }, { "versionArray", new BsonArray { 7, 0, 0, 0 } }, { "maxBsonObjectSize", MaxBsonSize } });
                 case "insert":
                     return Insert(db, cmd);
                 case "update":

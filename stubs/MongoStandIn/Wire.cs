@@ -35,17 +35,11 @@ namespace MongoStandIn
             _ = AcceptLoop();
         }
 
-        /// <summary>Starts a server on the given port (0: a free one).</summary>
-        public static StandInServer Start(int port = 0) => new(port);
-
         /// <summary>The port the server listens on.</summary>
         public int Port { get; }
 
         /// <summary>The connection string clients should use.</summary>
         public string ConnectionString => $"mongodb://127.0.0.1:{Port}/?directConnection=true";
-
-        /// <summary>Drops every database, open transaction and cursor.</summary>
-        public void Reset() => _engine.Reset();
 
         public void Dispose()
         {

@@ -27,7 +27,7 @@ namespace RENRILIO.CoreLib.Tests
         public MongoFixture()
         {
             Server = new StandInServer(0);
-            ConnectionString = $"mongodb://127.0.0.1:{Server.Port}/?directConnection=true";
+            ConnectionString = Server.ConnectionString;
             Environment.SetEnvironmentVariable("MONGO_DB_CNNSTR", ConnectionString);
             Environment.SetEnvironmentVariable("TARANTOOL_CNNSTR", "127.0.0.1:3301");
             Provider = new ServiceCollection().AddLogging().AddRENRILIO().BuildServiceProvider();
