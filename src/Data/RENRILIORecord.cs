@@ -136,7 +136,7 @@ namespace RENRILIO.CoreLib.Data
         public void Check(StringBuilder errors, bool errorOnNoHeader)
         {
             if (Id.IsEmpty)
-                errors.AppendLine($"record has no Id; ");
+                errors.AppendLine("record has no Id; ");
             if (EndId.IsEmpty)
                 errors.AppendLine($"record {Id.Value} has no EndId; ");
             if (RootId.IsEmpty)
