@@ -10,7 +10,7 @@ namespace RENRILIO.CoreLib.Data
     {
         /// <summary>
         /// Serializer that packs a whole sequence into one binary field. Each entry is a 4-byte
-        /// length followed by that many id bytes.
+        /// length followed by that many id bytes. A null sequence is written as BSON null.
         /// </summary>
         public class SerilizerIEnumerable : IBsonSerializer<IEnumerable<RENRILIOId>>
         {
@@ -18,6 +18,11 @@ namespace RENRILIO.CoreLib.Data
 
             public object Deserialize(BsonDeserializationContext context, BsonDeserializationArgs args)
             {
+                if (context.Reader.GetCurrentBsonType() == BsonType.Null)
+                {
+                    context.Reader.ReadNull();
+                    return null;
+                }
                 return FromBytes(context.Reader.ReadBytes());
             }
 
@@ -27,17 +32,29 @@ namespace RENRILIO.CoreLib.Data
                 {
                     var bytes = ToByteArray(list);
                     context.Writer.WriteBytes(bytes);
+                    return;
                 }
+                context.Writer.WriteNull();
             }
 
             public void Serialize(BsonSerializationContext context, BsonSerializationArgs args, IEnumerable<RENRILIOId> value)
             {
+                if (value == null)
+                {
+                    context.Writer.WriteNull();
+                    return;
+                }
                 var bytes = ToByteArray(value);
                 context.Writer.WriteBytes(bytes);
             }
 
             IEnumerable<RENRILIOId> IBsonSerializer<IEnumerable<RENRILIOId>>.Deserialize(BsonDeserializationContext context, BsonDeserializationArgs args)
             {
+                if (context.Reader.GetCurrentBsonType() == BsonType.Null)
+                {
+                    context.Reader.ReadNull();
+                    return null;
+                }
                 return FromBytes(context.Reader.ReadBytes());
             }
 

@@ -76,9 +76,8 @@ namespace RENRILIO.CoreLib.Utils
         {
             var bytesText = Encoding.UTF8.GetBytes(text);
 
-            // The cast to UInt16 wraps, so text over 65535 bytes gets a truncated length header
-            // while the whole body is still copied.
-            var lengthBytes = BitConverter.GetBytes((UInt16)bytesText.Length);
+            // The length header is a UInt16, so text over 65535 bytes throws OverflowException.
+            var lengthBytes = BitConverter.GetBytes(checked((UInt16)bytesText.Length));
             // The layout is three header bytes and then the body; for "abc" that is 01 03 00 61 62
             // 63, six bytes in all.
             var re = new byte[bytesText.Length + 3];

@@ -49,8 +49,8 @@ namespace RENRILIO.CoreLib.Utils
         /// <param name="data">Строка для преобразования</param>
         public static bool TryParse(string data, out DateTime re)
         {
-            // Although this is a Try method, an impossible calendar value such as month 13 still
-            // throws from the DateTime constructor, because the regex checks only the digit count.
+            // The regex checks only the digit count, so an impossible calendar value such as
+            // month 13 is caught from the DateTime constructor and gives false.
             var match = mainRegex.Match(data);
 
             if (match.Success)
@@ -62,8 +62,14 @@ namespace RENRILIO.CoreLib.Utils
                 var minute = int.Parse(PrepairData(match.Groups[5].Value));
                 var second = int.Parse(PrepairData(match.Groups[6].Value));
 
-                re = new DateTime(year, month, day, hour, minute, second, DateTimeKind.Utc);
-                return true;
+                try
+                {
+                    re = new DateTime(year, month, day, hour, minute, second, DateTimeKind.Utc);
+                    return true;
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                }
             }
             re = default(DateTime);
             return false;

@@ -28,12 +28,14 @@ namespace RENRILIO.CoreLib.Tests
             var entities = new[] { new RENRILIOId(5), new RENRILIOId(Guid.NewGuid()) };
             var first = new RENRILIORecordsTreeFilter { FilterId = Guid.NewGuid(), OwnerId = owner, Entities = entities };
             await manager.SaveFilter(first);
-            await manager.SaveFilter(new RENRILIORecordsTreeFilter { FilterId = Guid.NewGuid(), OwnerId = owner });
+            var empty = new RENRILIORecordsTreeFilter { FilterId = Guid.NewGuid(), OwnerId = owner, Entities = null };
+            await manager.SaveFilter(empty);
             await manager.SaveFilter(new RENRILIORecordsTreeFilter { FilterId = Guid.NewGuid(), OwnerId = other, Entities = new[] { new RENRILIOId(6) } });
 
             var filters = await manager.GetAllFilters(owner);
             Assert.Equal(2, filters.Count);
             Assert.Equal(entities, filters.Single(f => f.FilterId == first.FilterId).Entities.ToArray());
+            Assert.Null(filters.Single(f => f.FilterId == empty.FilterId).Entities);
 
             await manager.CancellAllFilters(owner);
             Assert.Empty(await manager.GetAllFilters(owner));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MongoDB.Bson;
+using MongoDB.Bson.IO;
 using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Attributes;
 using RENRILIO.CoreLib.Data;
@@ -90,6 +91,17 @@ namespace RENRILIO.CoreLib.Tests
             Assert.Null(back.Missing);
             Assert.Equal(holder.Sequence, back.Sequence.ToList());
             Assert.Equal(BsonContentType.Json, back.Promt.BsonContentType);
+
+            // The typed call writes a null sequence as BSON null.
+            var wrapped = new BsonDocument();
+            using (var writer = new BsonDocumentWriter(wrapped))
+            {
+                writer.WriteStartDocument();
+                writer.WriteName("Sequence");
+                new RENRILIOId.SerilizerIEnumerable().Serialize(BsonSerializationContext.CreateRoot(writer), default, (IEnumerable<RENRILIOId>)null);
+                writer.WriteEndDocument();
+            }
+            Assert.Equal(BsonNull.Value, wrapped["Sequence"]);
         }
     }
 }

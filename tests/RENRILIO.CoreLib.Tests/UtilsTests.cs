@@ -58,6 +58,7 @@ namespace RENRILIO.CoreLib.Tests
             Assert.False(BytesParser.TryGetText(new byte[] { 2, 1, 0, 0x61 }, out var none));
             Assert.Equal(string.Empty, none);
             Assert.False(BytesParser.TryGetText(new byte[] { 1, 1 }, out _));
+            Assert.Throws<OverflowException>(() => BytesParser.ConvertTextByUTF8(new string('a', 65536)));
         }
     }
 }
