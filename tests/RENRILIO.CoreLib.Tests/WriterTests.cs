@@ -2,11 +2,14 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using MongoDB.Bson;
+using MongoDB.Driver;
 using RENRILIO.CoreLib.Constants;
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Data.Enums;
 using RENRILIO.CoreLib.Data.Enums.Promts;
 using RENRILIO.CoreLib.Exceptions;
+using RENRILIO.CoreLib.Services;
+using RENRILIO.CoreLib.Services.Repositories;
 using Xunit;
 
 namespace RENRILIO.CoreLib.Tests
@@ -149,6 +152,13 @@ namespace RENRILIO.CoreLib.Tests
             Assert.True(cancelled.CancellationTime <= DateTime.UtcNow);
             var active = await _mongo.Reader.GetPatientsActiveRecords(patient);
             Assert.Equal(new[] { tree[0].Id, tree[2].Id }.OrderBy(i => i.Value), active.Select(r => r.Id).OrderBy(i => i.Value));
+
+            // A cancellation that fails (the Tarantool backend with no box) leaves no status log.
+            var client = new MongoClient(_mongo.ConnectionString);
+            var tarantoolWriter = new RENRILIOWriter(new RENRILIORecordsRepository(new BoxFactoryErsatz(), null, client), null);
+            await Assert.ThrowsAnyAsync<Exception>(() => tarantoolWriter.CancelRecords(new[] { tree[2].Id }, 9));
+            var logs = client.GetDatabase("RENRILIO").GetCollection<RENRILIORecordStatusChangeLog>("StatusLogs");
+            Assert.Equal(0, await logs.CountDocumentsAsync(Builders<RENRILIORecordStatusChangeLog>.Filter.Eq(l => l.RecordId, tree[2].Id)));
         }
 
         [Fact]

@@ -38,6 +38,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
             }
             catch (Exception e)
             {
+                _box.Dispose();
                 TarantoolException.ProcessException(e, true);
                 throw e;
             }
@@ -95,15 +96,19 @@ namespace RENRILIO.CoreLib.Services.Repositories
 
         private async Task BackgroundConnectionChecking()
         {
-            // Runs a single pass: if connected it only waits 5 seconds, otherwise it starts one
-            // reconnect loop.
-            if (_box.IsConnected)
+            // Checks every 5 seconds for the factory's lifetime; when disconnected it starts one
+            // reconnect loop and waits for it.
+            while (true)
             {
-                await Task.Delay(5000);
-            }
-            else
-            {
-                Reconnect();
+                if (_box.IsConnected)
+                {
+                    await Task.Delay(5000);
+                }
+                else
+                {
+                    Reconnect();
+                    await _reconnectingTask;
+                }
             }
         }
     }

@@ -139,10 +139,11 @@ namespace RENRILIO.CoreLib.Services.Repositories
                     }
 
                     // The abort happens outside the inner catch so that it runs once for any
-                    // failure, including the "Bad box!" check and the error list from Tarantool.
+                    // failure after the transaction started, including the error list from
+                    // Tarantool; the "Bad box!" check fails before it starts.
                     if (ex != null)
                     {
-                        await session.AbortTransactionAsync().ConfigureAwait(false);
+                        if (session.IsInTransaction) await session.AbortTransactionAsync().ConfigureAwait(false);
                         TarantoolException.ProcessException(ex);
                         throw ex;
                     }
@@ -267,9 +268,9 @@ namespace RENRILIO.CoreLib.Services.Repositories
                         {
                             logs.AddRange(ids.Select(i => new RENRILIORecordStatusChangeLog(time, i, autor, status)));
                         }
-                        // No empty check is needed here when ids is non-empty and not by header.
-                        // In the by-header case, no matching records leaves the log list empty.
-                        await _mongoLogsCollection.InsertManyAsync(session, logs).ConfigureAwait(false);
+                        // In the by-header case, no matching records leaves the log list empty, and
+                        // InsertMany rejects an empty batch.
+                        if (logs.Any()) await _mongoLogsCollection.InsertManyAsync(session, logs).ConfigureAwait(false);
 
                         using (var sensor2 = _measuringComplex?.GetHistogram("renrilio_" + funcName.ToString() + "_tarantool"))
                         {
@@ -344,7 +345,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
 
                         if (logs.Any())
                         {
-                            await _mongoLogsCollection.InsertManyAsync(logs).ConfigureAwait(false);
+                            await _mongoLogsCollection.InsertManyAsync(session, logs).ConfigureAwait(false);
                         }
 
                         // status is never null here, so intStatus always carries a value.

@@ -136,13 +136,13 @@ namespace RENRILIO.CoreLib.Services.Repositories
                         // function name matches on the record Id.
                         if (funcName == SetStatusFuncNames.set_records_status_by_header_ids)
                         {
-                            await _mongoCollection.UpdateManyAsync(
+                            await _mongoCollection.UpdateManyAsync(session,
                             Builders<RENRILIORecord>.Filter.In(r => r.HeaderId, ids),
                             Builders<RENRILIORecord>.Update.Set(r => r.Status, status).Set(r => r.CancellationTime, DateTime.UtcNow));
                         }
                         else
                         {
-                            await _mongoCollection.UpdateManyAsync(
+                            await _mongoCollection.UpdateManyAsync(session,
                             Builders<RENRILIORecord>.Filter.In(r => r.Id, ids),
                             Builders<RENRILIORecord>.Update.Set(r => r.Status, status).Set(r => r.CancellationTime, DateTime.UtcNow));
                         }
@@ -151,13 +151,13 @@ namespace RENRILIO.CoreLib.Services.Repositories
                     {
                         if(funcName == SetStatusFuncNames.set_records_status_by_header_ids)
                         {
-                            await _mongoCollection.UpdateManyAsync(
+                            await _mongoCollection.UpdateManyAsync(session,
                             Builders<RENRILIORecord>.Filter.In(r => r.HeaderId, ids),
                             Builders<RENRILIORecord>.Update.Set(r => r.Status, status));
                         }
                         else
                         {
-                            await _mongoCollection.UpdateManyAsync(
+                            await _mongoCollection.UpdateManyAsync(session,
                             Builders<RENRILIORecord>.Filter.In(r => r.Id, ids),
                             Builders<RENRILIORecord>.Update.Set(r => r.Status, status));
                         }
