@@ -42,7 +42,7 @@ namespace RENRILIO.CoreLib.Exceptions
             }
             else if (ex.Source.Contains("MongoDB"))
             {
-                if (ex.Message.Contains("unavaliable"))
+                if (ex.Message.Contains("unavailable"))
                 {
                     throw new MongoDBException(MongoDBDisconnectedMessage, ex);
                 }

@@ -25,7 +25,7 @@ namespace RENRILIO.CoreLib.Services
             // instance would fail without this check.
             if (!BsonClassMap.IsClassMapRegistered(typeof(RENRILIORecordsTreeFilter)))
             {
-                BsonClassMap.RegisterClassMap<RENRILIORecordsTreeFilter>(cm =>
+                BsonClassMap.TryRegisterClassMap<RENRILIORecordsTreeFilter>(cm =>
                 {
                     cm.AutoMap();
                     // Entities is stored through the custom RENRILIOId serializer instead of the

@@ -211,11 +211,11 @@ namespace RENRILIO.CoreLib.Services
         /// </summary>
         internal static void MapClassesIfNeed()
         {
-            // The check followed by the register is not atomic, so two threads arriving at the
-            // same time could both try to register.
+            // TryRegisterClassMap registers atomically, so two threads arriving at the same time
+            // do not both register.
             if (!BsonClassMap.IsClassMapRegistered(typeof(RENRILIORecord)))
             {
-                BsonClassMap.RegisterClassMap<RENRILIORecord>(cm =>
+                BsonClassMap.TryRegisterClassMap<RENRILIORecord>(cm =>
                 {
                     cm.AutoMap();
 
@@ -230,7 +230,7 @@ namespace RENRILIO.CoreLib.Services
 
             if (!BsonClassMap.IsClassMapRegistered(typeof(RENRILIORecordStatusChangeLog)))
             {
-                BsonClassMap.RegisterClassMap<RENRILIORecordStatusChangeLog>(cm =>
+                BsonClassMap.TryRegisterClassMap<RENRILIORecordStatusChangeLog>(cm =>
                 {
                     cm.AutoMap();
 
