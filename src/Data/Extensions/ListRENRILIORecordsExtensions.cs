@@ -3,7 +3,7 @@ using RENRILIO.CoreLib.Data;
 
 namespace RENRILIO.CoreLib.Data.Extensions
 {
-    internal static class ListRENRILIORecordsExtentions
+    internal static class ListRENRILIORecordsExtensions
     {
         /// <summary>
         /// Removes every record whose Type code is 30 or above.
