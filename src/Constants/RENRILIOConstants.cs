@@ -1,5 +1,3 @@
-using RENRILIO.CoreLib.Data;
-using RENRILIO.CoreLib.Data.Enums;
 
 namespace RENRILIO.CoreLib.Constants
 {

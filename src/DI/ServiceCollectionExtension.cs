@@ -1,5 +1,4 @@
 using RENRILIO.CoreLib.Services;
-using RENRILIO.CoreLib.Services.Interfaces;
 using RENRILIO.CoreLib.Services.Repositories;
 using Microsoft.Extensions.DependencyInjection;
 using SM.Measurer;

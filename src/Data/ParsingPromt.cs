@@ -1,7 +1,6 @@
 using System;
 using RENRILIO.CoreLib.Data.Enums.Promts;
 using MongoDB.Bson.Serialization;
-using MongoDB.Bson.Serialization.Attributes;
 
 namespace RENRILIO.CoreLib.Data
 {

@@ -2,7 +2,6 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using System;
 using System.Collections.Generic;
-using System.Text;
 
 namespace RENRILIO.CoreLib.Data
 {

@@ -1,7 +1,5 @@
 using RENRILIO.CoreLib.Data;
-using RENRILIO.CoreLib.Models;
 using MongoDB.Bson.Serialization.Attributes;
-using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 

@@ -1,7 +1,6 @@
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Data.Enums;
 using RENRILIO.CoreLib.Utils;
-using MongoDB.Bson;
 using MongoDB.Driver;
 using System;
 using System.Collections.Generic;

@@ -15,7 +15,6 @@ using RENRILIO.CoreLib.Services.Extensions;
 using RENRILIO.CoreLib.Services.Repositories.Enums;
 using SM.Logging;
 using MongoDB.Bson;
-using MongoDB.Bson.Serialization;
 
 namespace RENRILIO.CoreLib.Services
 {

@@ -1,5 +1,3 @@
-using RENRILIO.CoreLib.Data;
-using Newtonsoft.Json;
 using System;
 using System.Text.RegularExpressions;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RENRILIO.CoreLib.Data;
 
 namespace RENRILIO.CoreLib.Data.Extensions
 {

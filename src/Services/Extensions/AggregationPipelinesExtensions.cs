@@ -4,9 +4,7 @@ using MongoDB.Driver;
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Models;
 using static RENRILIO.CoreLib.Data.RENRILIORecord;
-using RENRILIO.CoreLib.Data.Enums;
 using RENRILIO.CoreLib.Services.Repositories.Enums;
-using System.Collections.Generic;
 using MongoDB.Driver.Linq;
 
 namespace RENRILIO.CoreLib.Services.Extensions

@@ -1,12 +1,8 @@
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Data.Enums;
-using RENRILIO.CoreLib.Data.Enums.Promts;
 using RENRILIO.CoreLib.Models;
 using RENRILIO.CoreLib.Models.Measurer;
-using RENRILIO.CoreLib.Services.Repositories;
 using RENRILIO.CoreLib.Services.Repositories.Enums;
-using ProGaudi.Tarantool.Client;
-using ProGaudi.Tarantool.Client.Model;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,7 +1,6 @@
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Data.Enums;
 using MongoDB.Bson;
-using ProGaudi.Tarantool.Client;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

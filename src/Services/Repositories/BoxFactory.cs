@@ -1,7 +1,6 @@
 using System;
 using RENRILIO.CoreLib.Exceptions;
 using ProGaudi.Tarantool.Client;
-using ProGaudi.Tarantool.Client.Model;
 using System.Threading.Tasks;
 
 namespace RENRILIO.CoreLib.Services.Repositories

@@ -8,7 +8,6 @@ using TimeChartPoint = RENRILIO.CoreLib.Models.TimeChartPoint;
 using RENRILIO.CoreLib.Services.Repositories.Enums;
 using MongoDB.Bson;
 using MongoDB.Driver;
-using ProGaudi.Tarantool.Client;
 using ProGaudi.Tarantool.Client.Model;
 using SM.Measurer;
 using System;

@@ -3,14 +3,12 @@ using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Data.Enums;
 using RENRILIO.CoreLib.Exceptions;
 using RENRILIO.CoreLib.Services.Repositories.Enums;
-using MongoDB.Bson;
 using MongoDB.Driver;
 using SM.Measurer;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Linq.Expressions;
 
 #nullable enable
 
