@@ -1,3 +1,4 @@
+using RENRILIO.CoreLib.Constants;
 using RENRILIO.CoreLib.Services;
 using RENRILIO.CoreLib.Services.Repositories;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,12 +13,10 @@ namespace RENRILIO.CoreLib.DI
     {
         public static IServiceCollection AddRENRILIO(this IServiceCollection services)
         {
-            var tarantoolConnectionString = System.Environment.GetEnvironmentVariable("TARANTOOL_CNNSTR");
-            var mongoDBConnectionString = System.Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
+            var tarantoolConnectionString = System.Environment.GetEnvironmentVariable(EnvConstants.TarantoolConnectionString_VariableName);
+            var mongoDBConnectionString = System.Environment.GetEnvironmentVariable(EnvConstants.MongoConnectionString_VariableName);
 
-            // The null-forgiving operators only silence warnings; unset variables still pass null
-            // through.
-            return AddRENRILIO(services, tarantoolConnectionString!, mongoDBConnectionString!);
+            return AddRENRILIO(services, tarantoolConnectionString, mongoDBConnectionString);
 
         }
 

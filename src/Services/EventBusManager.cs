@@ -1,3 +1,4 @@
+using RENRILIO.CoreLib.Constants;
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.EventBus;
 using RENRILIO.CoreLib.Services.Interfaces;
@@ -19,7 +20,7 @@ namespace RENRILIO.CoreLib.Services
 
         public EventBusManager(MongoClient mongoClient)
         {
-            _filtersCollection = mongoClient.GetDatabase("RENRILIO").GetCollection<RENRILIORecordsTreeFilter>("RENRILIOEventsFilters");
+            _filtersCollection = mongoClient.GetDatabase(SystemConstants.MongoDatabaseName).GetCollection<RENRILIORecordsTreeFilter>(SystemConstants.FiltersCollection);
             _client = mongoClient;
             // The class map is global to the driver and may be registered only once, so a second
             // instance would fail without this check.
