@@ -28,16 +28,16 @@ namespace RENRILIO.CoreLib.DI
 
             // Reader, writer and repository are built once, at registration time, so connection
             // problems surface here rather than on first resolve.
-            var (reader, writer, measurMenager) = RENRILIOFactory.Create(tarantoolConnectionString, mongoDBConnectionString, true, null);
+            var (reader, writer, measurerProvider) = RENRILIOFactory.Create(tarantoolConnectionString, mongoDBConnectionString, true, null);
             services.AddSingleton(reader);
             services.AddSingleton(writer);
 
             // The repository shares the measurer from Create, so both report through the same
             // IMeasurerProvider.
-            RENRILIORecordsRepository repos = RENRILIOFactory.CreateRepo(tarantoolConnectionString, mongoDBConnectionString, measurMenager);
+            RENRILIORecordsRepository repos = RENRILIOFactory.CreateRepo(tarantoolConnectionString, mongoDBConnectionString, measurerProvider);
             services.AddSingleton(repos);
             services.AddSingleton(new RENRILIOFactory.Settings(tarantoolConnectionString, mongoDBConnectionString));
-            services.AddSingleton<IMeasurerProvider>(measurMenager);
+            services.AddSingleton<IMeasurerProvider>(measurerProvider);
             return services;
         }
     }

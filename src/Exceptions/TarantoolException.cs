@@ -20,8 +20,8 @@ namespace RENRILIO.CoreLib.Exceptions
         internal static readonly string BadAuthMessage = "Bad auth parameters for Tarantool!";
         internal static readonly string AuthFailedText = "User not found or supplied credentials are invalid";
         internal static readonly string ConnectionFailedText = "Resource temporarily unavailable";
-        internal static readonly string ConnectionDisposed1 = "access a disposed object";
-        internal static readonly string ConnectionDisposed2 = "method before calling any other operations.";
+        internal static readonly string DisposedObjectText = "access a disposed object";
+        internal static readonly string NotConnectedText = "method before calling any other operations.";
         /// <summary>
         /// Maps connector failures to TarantoolException, using message substrings to tell bad
         /// credentials from lost connections.
@@ -45,14 +45,14 @@ namespace RENRILIO.CoreLib.Exceptions
             {
                 // Disposed or invalid-operation errors without the expected text fall through to
                 // the rethrow below.
-                if (ode.Message.Contains(ConnectionDisposed1))
+                if (ode.Message.Contains(DisposedObjectText))
                 {
                     throw new TarantoolException(TarantoolDisconnectedMessage, ode);
                 }
             }
             else if (exception is InvalidOperationException ioe)
             {
-                if (ioe.Message.Contains(ConnectionDisposed2))
+                if (ioe.Message.Contains(NotConnectedText))
                 {
                     throw new TarantoolException(TarantoolDisconnectedMessage, ioe);
                 }

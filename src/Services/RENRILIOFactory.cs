@@ -44,7 +44,7 @@ namespace RENRILIO.CoreLib.Services
 
         private RENRILIORecordsRepository _repo;
 
-        private readonly object locker = new object();
+        private readonly object _locker = new object();
         private readonly IMeasurerProvider _measurerProvider;
         private readonly ILoggerFactory _loggerFactory;
 
@@ -111,7 +111,7 @@ namespace RENRILIO.CoreLib.Services
         {
             // The lock makes concurrent first calls build the repository, reader and writer once
             // and share them.
-            lock (locker)
+            lock (_locker)
             {
                 if (_reader != null)
                     return _reader;
@@ -129,7 +129,7 @@ namespace RENRILIO.CoreLib.Services
 
         public IEMCWriter GetWriter()
         {
-            lock (locker)
+            lock (_locker)
             {
                 if (_writer != null)
                     return _writer;
@@ -145,7 +145,7 @@ namespace RENRILIO.CoreLib.Services
 
         internal RENRILIORecordsRepository GetRepo()
         {
-            lock (locker)
+            lock (_locker)
             {
                 if (_repo != null)
                     return _repo;
@@ -180,7 +180,7 @@ namespace RENRILIO.CoreLib.Services
         }
 
         internal static RENRILIORecordsRepository CreateRepo(string tntCnnStr, string mongoCnnStr,
-            IMeasurerProvider measuringComplex)
+            IMeasurerProvider measurerProvider)
         {
             switch (GlobalSwitcher)
             {
@@ -190,7 +190,7 @@ namespace RENRILIO.CoreLib.Services
                     MapClassesIfNeed();
 
                     return new RENRILIORecordsRepository(
-                        new BoxFactory(tntCnnStr), measuringComplex, mongo);
+                        new BoxFactory(tntCnnStr), measurerProvider, mongo);
                 default:
                 // An unknown switch value falls back to the Mongo repository.
                 case RENRILIORecordsRepository.RepoType.Mongo:
@@ -200,7 +200,7 @@ namespace RENRILIO.CoreLib.Services
                     MapClassesIfNeed();
 
                     return new RENRILIORecordsRepositoryMongo(
-                        measuringComplex, mongo2);
+                        measurerProvider, mongo2);
             }
         }
 

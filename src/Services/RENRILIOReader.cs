@@ -198,10 +198,10 @@ namespace RENRILIO.CoreLib.Services
         public async Task<List<RENRILIORecord.RENRILIORecordLite>> GetRecordsByFilterLite(FilterExtendedForLite filter)
         {
             List<RENRILIORecord.RENRILIORecordLite> res = new List<RENRILIORecord.RENRILIORecordLite>();
-            var tmp = await _renriLioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).Sort(filter.Desc ? Sortings.RENRILIORecordRootGroupingUnwindedSortingDesc : Sortings.RENRILIORecordRootGroupingUnwindedSortingAsc).Skip(filter.Skip).Limit(filter.Limit).Project<RENRILIORecord.RENRILIORecordLite>(Builders<RENRILIORecord.RENRILIORecordLiteGroupingUnwinded>.Projection.Expression(r => r.Records)));
+            var rows = await _renriLioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).Sort(filter.Desc ? Sortings.RENRILIORecordRootGroupingUnwindedSortingDesc : Sortings.RENRILIORecordRootGroupingUnwindedSortingAsc).Skip(filter.Skip).Limit(filter.Limit).Project<RENRILIORecord.RENRILIORecordLite>(Builders<RENRILIORecord.RENRILIORecordLiteGroupingUnwinded>.Projection.Expression(r => r.Records)));
             // Unwound rows carry their id in IdForUnwind, and that value wins over Id. Rows where
             // both ids are empty are left out of the log lookup.
-            var idsArray = tmp.Where(t => !t.Id.IsEmpty || !t.IdForUnwind.IsEmpty).Select(r => { if (!r.IdForUnwind.IsEmpty) { return r.IdForUnwind; } else { return r.Id; } }).ToList();
+            var idsArray = rows.Where(t => !t.Id.IsEmpty || !t.IdForUnwind.IsEmpty).Select(r => { if (!r.IdForUnwind.IsEmpty) { return r.IdForUnwind; } else { return r.Id; } }).ToList();
             List<RENRILIORecordStatusChangeLog> logs = new List<RENRILIORecordStatusChangeLog>();
             if (idsArray.Any())
             {
@@ -210,9 +210,9 @@ namespace RENRILIO.CoreLib.Services
                     logs.AddRange(tempLogs);
             }
 
-            if (tmp.Any())
+            if (rows.Any())
             {
-                foreach (var record in tmp)
+                foreach (var record in rows)
                 {
                     record.AdditionalStatus = RENRILIORecordAdditionalStatus.Target;
                     // Fills Id from IdForUnwind so that the log match below and the caller both
@@ -288,18 +288,18 @@ namespace RENRILIO.CoreLib.Services
         {
             // Groups every row under one constant key to count them. An empty result yields no
             // group, so 0 is returned.
-            var tmpTask = await _renriLioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).Group(r => 1, g => new RENRILIORecord.RENRILIORecordLookupByRootIdCountProjection { _id = 1, Count = g.Count() }));
-            return tmpTask.Any() ? tmpTask.First().Count : 0L;
+            var groups = await _renriLioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).Group(r => 1, g => new RENRILIORecord.RENRILIORecordLookupByRootIdCountProjection { _id = 1, Count = g.Count() }));
+            return groups.Any() ? groups.First().Count : 0L;
         }
 
         public async Task<TimeChart> GetChartByFilterLite(FilterExtendedForLite filter, TimeIntegrationRectangleWidth rectangleWidth = TimeIntegrationRectangleWidth.Hour)
         {
-            var tempTask = await _renriLioRecordsRepository.ExecuteAggregation<BsonDocument>(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).Group(GetFinaGrouping(rectangleWidth, AggregationExitType.RENRILIORecordLookupByRootIdUnwindProjection)));
+            var buckets = await _renriLioRecordsRepository.ExecuteAggregation<BsonDocument>(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).Group(GetFinalGrouping(rectangleWidth, AggregationExitType.RENRILIORecordLookupByRootIdUnwindProjection)));
             // Groups whose _id is null are dropped, which means records with no CreationTime are
             // not charted. Each remaining key is the formatted date string built by
-            // GetFinaGrouping. The key is parsed back to a DateTime, and the count is parsed to an
+            // GetFinalGrouping. The key is parsed back to a DateTime, and the count is parsed to an
             // int.
-            var finalResult = tempTask.Where(f => !f.GetValue("_id").IsBsonNull && f.GetValue("_id").ToString() != "BsonNull").Select(f => new TimeChartPoint { Time = DateTimeParser.Parse(f.GetValue("_id").ToString()), Value = int.Parse(f.GetValue("count").ToString()) }).ToList();
+            var finalResult = buckets.Where(f => !f.GetValue("_id").IsBsonNull && f.GetValue("_id").ToString() != "BsonNull").Select(f => new TimeChartPoint { Time = DateTimeParser.Parse(f.GetValue("_id").ToString()), Value = int.Parse(f.GetValue("count").ToString()) }).ToList();
             // $group returns buckets in no set order. The week merge below needs them in ascending
             // time order.
             finalResult.Sort((x, y) =>
@@ -369,7 +369,7 @@ namespace RENRILIO.CoreLib.Services
         public async Task<StatResult> GetStatisticByFilterLite(FilterExtendedForLite filter, StatisticRequestType reqType = StatisticRequestType.CountEndIds)
         {
             IEnumerable<RENRILIORecord.RENRILIORecordEntityProjection> res = Array.Empty<RENRILIORecord.RENRILIORecordEntityProjection>();
-            res = await _renriLioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).SetFinaGrouping(reqType));
+            res = await _renriLioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).SetFinalGrouping(reqType));
             // Grouping by entity can produce a null Id. In that case the row's EndId is used as
             // the entity instead.
             return new StatResult { Result = res.Select(r => new StatElement { Entity = r.Id == null ? (RENRILIOId)r.EndId : (RENRILIOId)(ulong)r.Id, Value = r.Value1.GetValueOrDefault(), Count = r.Count }).ToList() };
@@ -402,7 +402,7 @@ namespace RENRILIO.CoreLib.Services
         /// merges afterwards. Unwind output reads the field under Records. Any other exit type
         /// throws.
         /// </summary>
-        private static string GetFinaGrouping(TimeIntegrationRectangleWidth rectangleWidth, AggregationExitType exitType)
+        private static string GetFinalGrouping(TimeIntegrationRectangleWidth rectangleWidth, AggregationExitType exitType)
         {
             string result;
             switch (exitType)

@@ -6,11 +6,11 @@ namespace RENRILIO.CoreLib.Utils
     /// Позволяет конвертировать идентификаторы из старого формата нового
     /// <para>
     /// Формат ULongId представляет собой 64-битный uint.
-    /// ULongId = id * ULongIdShifdt + lib.
+    /// ULongId = id * ULongIdShift + lib.
     /// </para>
     /// <para>
     /// Формат BigId представляет собой 64-битный uint.
-    /// BigId = lib * BigIdShifdt + id.
+    /// BigId = lib * BigIdShift + id.
     /// </para>
     /// </summary>
     public static class IdConverter
@@ -19,12 +19,12 @@ namespace RENRILIO.CoreLib.Utils
         /// ULongId keeps lib in the low four decimal digits, so lib must stay under 10000 to
         /// round-trip. Example: lib 12, id 345 gives 3450012.
         /// </summary>
-        internal const UInt64 ULongIdShifdt = 10_000UL;
+        internal const UInt64 ULongIdShift = 10_000UL;
         /// <summary>
         /// BigId keeps id in the low seven decimal digits, so id must stay under 10,000,000.
         /// Example: lib 12, id 345 gives 120000345.
         /// </summary>
-        internal const UInt64 BigIdShifdt = 10_000_000UL;
+        internal const UInt64 BigIdShift = 10_000_000UL;
 
         /// <summary>
         /// Получает StorageId из
@@ -87,17 +87,17 @@ namespace RENRILIO.CoreLib.Utils
         public static (ushort lib, uint id) ParseBigId(ulong value)
         {
             // The ushort cast wraps silently when value / 10,000,000 exceeds 65535.
-            ushort lib = (ushort)(value / BigIdShifdt);
-            uint id = (uint)(value - (lib * BigIdShifdt));
+            ushort lib = (ushort)(value / BigIdShift);
+            uint id = (uint)(value - (lib * BigIdShift));
             return (lib, id);
         }
 
         /// <summary>
         /// Получает идентификатор формата BigId
-        /// BigId = lib * BigIdShifdt + id.
+        /// BigId = lib * BigIdShift + id.
         /// </summary>
         public static ulong GetBigId(ushort lib, uint id)
-            => lib * BigIdShifdt + id;
+            => lib * BigIdShift + id;
 
         public static ushort ExtractLibFromUlongId(string value)
             => ParseUlongId(value).lib;
@@ -117,16 +117,16 @@ namespace RENRILIO.CoreLib.Utils
         public static (ushort lib, uint id) ParseUlongId(ulong value)
         {
             // The uint cast wraps silently when value / 10000 exceeds uint.MaxValue.
-            uint id = (uint)(value / ULongIdShifdt);
-            ushort lib = (ushort)(value - (id * ULongIdShifdt));
+            uint id = (uint)(value / ULongIdShift);
+            ushort lib = (ushort)(value - (id * ULongIdShift));
             return (lib, id);
         }
 
         /// <summary>
         /// Получает идентификатор формата UlongId
-        /// UlongId = id * ULongIdShifdt + lib.
+        /// UlongId = id * ULongIdShift + lib.
         /// </summary>
         public static ulong GetUlongId(ushort lib, uint id)
-            => id * ULongIdShifdt + lib;
+            => id * ULongIdShift + lib;
     }
 }

@@ -16,7 +16,7 @@ namespace RENRILIO.CoreLib.Services.Extensions
         /// picks the grouping keys, and what Count and Value1 hold differs between types. Any value
         /// not listed falls to the last arm, a plain record count per EndId in Value1.
         /// </summary>
-        internal static IAggregateFluent<RENRILIORecordEntityProjection> SetFinaGrouping(this IAggregateFluent<RENRILIORecordLiteGroupingUnwinded> aggregate, StatisticRequestType requestType = StatisticRequestType.CountEndIds)
+        internal static IAggregateFluent<RENRILIORecordEntityProjection> SetFinalGrouping(this IAggregateFluent<RENRILIORecordLiteGroupingUnwinded> aggregate, StatisticRequestType requestType = StatisticRequestType.CountEndIds)
         {
             return requestType switch
             {

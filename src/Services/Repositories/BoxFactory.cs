@@ -19,7 +19,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
     public class BoxFactory : IBoxFactory
     {
         readonly string _connectionString;
-        readonly object locker = new();
+        readonly object _locker = new();
         readonly Box _box;
         private Task _reconnectingTask = Task.CompletedTask;
         private readonly Task _checkingTask = Task.CompletedTask;
@@ -63,7 +63,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
         {
             // The lock keeps two callers from both seeing a completed task and starting parallel
             // reconnect loops.
-            lock (locker)
+            lock (_locker)
             {
                 if (_reconnectingTask.IsCompleted)
                 {

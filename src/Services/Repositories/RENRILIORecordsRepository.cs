@@ -30,7 +30,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
         #region fields
         internal readonly IBoxFactory _boxFactory;
         internal readonly MongoClient _mongoClient;
-        internal readonly IMeasurerProvider _measuringComplex;
+        internal readonly IMeasurerProvider _measurerProvider;
         internal readonly IMongoCollection<RENRILIORecord> _mongoCollection;
         internal readonly IMongoCollection<RENRILIORecordStatusChangeLog> _mongoLogsCollection;
         #endregion
@@ -40,11 +40,11 @@ namespace RENRILIO.CoreLib.Services.Repositories
         /// and options is accepted by MongoDB, but changing any of these definitions under an
         /// existing name makes CreateMany throw here.
         /// </summary>
-        public RENRILIORecordsRepository(IBoxFactory boxFactory, IMeasurerProvider measuringComplex, MongoClient mongoClient)
+        public RENRILIORecordsRepository(IBoxFactory boxFactory, IMeasurerProvider measurerProvider, MongoClient mongoClient)
         {
             _mongoClient = mongoClient;
             _boxFactory = boxFactory;
-            _measuringComplex = measuringComplex;
+            _measurerProvider = measurerProvider;
             try
             {
                 _mongoCollection = mongoClient.GetDatabase(SystemConstants.MongoDatabaseName).GetCollection<RENRILIORecord>(SystemConstants.MongoMainCollectionsName);
@@ -88,7 +88,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
         /// </summary>
         internal virtual async Task AddRecords(IEnumerable<RENRILIORecord> records)
         {
-            var sensor = _measuringComplex?.GetHistogram("renrilio_add_records");
+            var sensor = _measurerProvider?.GetHistogram("renrilio_add_records");
             try
             {
                 // This is a deferred query, so it is evaluated again by Any() and by the
@@ -99,12 +99,12 @@ namespace RENRILIO.CoreLib.Services.Repositories
                 {
                     Exception ex = null;
 
-                    var _box = this._boxFactory.GetBox();
+                    var box = _boxFactory.GetBox();
                     try
                     {
                         // The box is checked before the transaction starts, so a missing box never
                         // leaves a transaction open.
-                        if (_box == null) throw new Exception("Bad box!");
+                        if (box == null) throw new Exception("Bad box!");
 
                         session.StartTransaction();
                         await _mongoCollection.InsertManyAsync(session, records).ConfigureAwait(false);
@@ -116,14 +116,14 @@ namespace RENRILIO.CoreLib.Services.Repositories
                             // some records but all of them have Type above StartPointer, an empty
                             // array is still sent.
                             var tuple = TarantoolTuple.Create(recordsForTarantool.Where(r => r.Type <= RENRILIODataType.StartPointer).Select(item => item.GetTarantoolTuple()).ToArray());
-                            var renrilioRecords = await _box.Call<TarantoolTuple<TarantoolTuple<TarantoolTuple<byte[], byte[], byte[], byte[], byte[], byte[]>, TarantoolTuple<UInt64, UInt64?, UInt64?, UInt64?, Double, Double, Double>, TarantoolTuple<Int64, long>, TarantoolTuple<Int64, byte[], long>, TarantoolTuple<UInt64?, double?, double?, double?, double?, byte[]>>[]>, TarantoolTuple<string>[]>(AddDataFuncNames.add_records.ToString(), tuple).ConfigureAwait(false);
+                            var errors = await box.Call<TarantoolTuple<TarantoolTuple<TarantoolTuple<byte[], byte[], byte[], byte[], byte[], byte[]>, TarantoolTuple<UInt64, UInt64?, UInt64?, UInt64?, Double, Double, Double>, TarantoolTuple<Int64, long>, TarantoolTuple<Int64, byte[], long>, TarantoolTuple<UInt64?, double?, double?, double?, double?, byte[]>>[]>, TarantoolTuple<string>[]>(AddDataFuncNames.add_records.ToString(), tuple).ConfigureAwait(false);
                             // The Tarantool function returns a list of error strings. Any entry in
                             // it means the batch was rejected, so the messages are joined as "a;
                             // b; " and thrown to roll back the Mongo insert.
-                            if (renrilioRecords.Data[0].Length > 0)
+                            if (errors.Data[0].Length > 0)
                             {
                                 var sb = new StringBuilder();
-                                foreach (var item in renrilioRecords.Data[0]) sb.Append(item.Item1 + "; ");
+                                foreach (var item in errors.Data[0]) sb.Append(item.Item1 + "; ");
                                 throw new Exception(sb.ToString());
                             }
                         }
@@ -168,12 +168,12 @@ namespace RENRILIO.CoreLib.Services.Repositories
             // timestamp taken inside the transaction.
             var time = DateTime.UtcNow;
 
-            var sensor = _measuringComplex?.GetHistogram("renrilio_replace_records");
+            var sensor = _measurerProvider?.GetHistogram("renrilio_replace_records");
             try
             {
                 using (var session = await _mongoClient.StartSessionAsync().ConfigureAwait(false))
                 {
-                    var _box = this._boxFactory.GetBox();
+                    var box = _boxFactory.GetBox();
                     try
                     {
                         session.StartTransaction();
@@ -207,12 +207,12 @@ namespace RENRILIO.CoreLib.Services.Repositories
                         // given" stays distinct from any enum value.
                         var intStatus = status == null ? null : (Int64?)status;
 
-                        if (_box == null) throw new Exception("Bad box!");
+                        if (box == null) throw new Exception("Bad box!");
                         // The Tarantool function is chosen by byHeader to match how ids were
                         // interpreted for the logs. The time is sent both as raw ticks and in the
                         // RENRILIORecord.GetTime form, and only records with Type at most StartPointer are
                         // included.
-                        await _box.Call
+                        await box.Call
                             <TarantoolTuple<TarantoolTuple<TarantoolTuple<byte[], byte[], byte[], byte[], byte[], byte[]>, TarantoolTuple<UInt64, UInt64?, UInt64?, UInt64?, Double, Double, Double>, TarantoolTuple<Int64, long>, TarantoolTuple<Int64, byte[], long>, TarantoolTuple<UInt64?, double?, double?, double?, double?, byte[]>>[], byte[][], Int64, UInt64, Double, Int64?>>(
                             (byHeader ? ReplaceRecordsFuncNames.replace_records_by_headers : ReplaceRecordsFuncNames.replace_records).ToString(), TarantoolTuple.Create(records.Where(r => r.Type <= RENRILIODataType.StartPointer).Select(item => item.GetTarantoolTuple()).ToArray(), ids.Select(id => id.ToByteArray()).ToArray(), time.Ticks, autor, RENRILIORecord.GetTime(time), intStatus)).ConfigureAwait(false);
 
@@ -245,8 +245,8 @@ namespace RENRILIO.CoreLib.Services.Repositories
         {
             if (!ids.Any()) return;
 
-            var _box = this._boxFactory.GetBox();
-            var sensor1 = _measuringComplex?.GetHistogram("renrilio_" + funcName.ToString());
+            var box = _boxFactory.GetBox();
+            var sensor = _measurerProvider?.GetHistogram("renrilio_" + funcName.ToString());
             try
             {
                 using (var session = await _mongoClient.StartSessionAsync().ConfigureAwait(false))
@@ -271,10 +271,10 @@ namespace RENRILIO.CoreLib.Services.Repositories
                         // InsertMany rejects an empty batch.
                         if (logs.Any()) await _mongoLogsCollection.InsertManyAsync(session, logs).ConfigureAwait(false);
 
-                        using (var sensor2 = _measuringComplex?.GetHistogram("renrilio_" + funcName.ToString() + "_tarantool"))
+                        using (var tarantoolSensor = _measurerProvider?.GetHistogram("renrilio_" + funcName.ToString() + "_tarantool"))
                         {
-                            if (_box == null) throw new Exception("Bad box!");
-                            await _box.Call<TarantoolTuple<byte[][], long, Int64, UInt64>,
+                            if (box == null) throw new Exception("Bad box!");
+                            await box.Call<TarantoolTuple<byte[][], long, Int64, UInt64>,
                                 TarantoolTuple<string>[]>(
                                     funcName.ToString(),
                                     TarantoolTuple.Create(
@@ -300,7 +300,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
             }
             finally
             {
-                sensor1?.Dispose();
+                sensor?.Dispose();
             }
         }
 
@@ -317,7 +317,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
         /// </summary>
         internal virtual async Task Cancel(UInt64 canceller, CancellationFuncName cancellationFuncs, RENRILIODataStatus? newStatus, IEnumerable<RENRILIOId> ids)
         {
-            var _box = this._boxFactory.GetBox();
+            var box = _boxFactory.GetBox();
             try
             {
                 using (var session = await _mongoClient.StartSessionAsync().ConfigureAwait(false))
@@ -350,8 +350,8 @@ namespace RENRILIO.CoreLib.Services.Repositories
                         // status is never null here, so intStatus always carries a value.
                         var intStatus = (Int64?)status;
 
-                        if (_box == null) throw new Exception("Bad box!");
-                        await _box.Call<TarantoolTuple<byte[][], Int64, UInt64, Double, Int64?>,
+                        if (box == null) throw new Exception("Bad box!");
+                        await box.Call<TarantoolTuple<byte[][], Int64, UInt64, Double, Int64?>,
                             TarantoolTuple<string>[]>(
                                 cancellationFuncs.ToString(),
                                 TarantoolTuple.Create(ids.Select(id => id.ToByteArray()).ToArray(), time.Ticks, canceller, RENRILIORecord.GetTime(time), intStatus)).ConfigureAwait(false);
@@ -433,18 +433,18 @@ namespace RENRILIO.CoreLib.Services.Repositories
         /// </summary>
         internal virtual async Task<bool> CheckPatientsEntity(UInt64 patientId, RENRILIOId entityId, RENRILIODataStatus? status = null, bool forceMongo = false)
         {
-            var _box = this._boxFactory.GetBox();
+            var box = _boxFactory.GetBox();
             try
             {
                 if (!forceMongo)
                 {
                     Int64? intStatus = null;
                     if (status != null) intStatus = (Int64)status;
-                    var argfWh = "check_patients_entity";
-                    using (var sensor = _measuringComplex?.GetHistogram("renrilio_" + argfWh))
+                    var functionName = "check_patients_entity";
+                    using (var sensor = _measurerProvider?.GetHistogram("renrilio_" + functionName))
                     {
-                        if (_box == null) throw new Exception("Bad box!");
-                        return (await _box.Call<TarantoolTuple<UInt64, Int64?, byte[]>, bool>(argfWh, TarantoolTuple.Create(patientId, intStatus, entityId.ToByteArray())).ConfigureAwait(false)).Data[0];
+                        if (box == null) throw new Exception("Bad box!");
+                        return (await box.Call<TarantoolTuple<UInt64, Int64?, byte[]>, bool>(functionName, TarantoolTuple.Create(patientId, intStatus, entityId.ToByteArray())).ConfigureAwait(false)).Data[0];
                     }
                 }
                 else
@@ -452,8 +452,8 @@ namespace RENRILIO.CoreLib.Services.Repositories
                     FilterDefinition<RENRILIORecord> filter = Filter.Eq(r => r.PatientId, patientId);
                     filter &= Filter.Eq(r => r.EndId, entityId);
                     if (status != null) filter &= Filter.Eq(r => r.Status, status.Value);
-                    var argfWh = "check_patients_entity_mongo";
-                    using (var sensor = _measuringComplex?.GetHistogram("renrilio_" + argfWh))
+                    var functionName = "check_patients_entity_mongo";
+                    using (var sensor = _measurerProvider?.GetHistogram("renrilio_" + functionName))
                     {
                         return await (await _mongoCollection.FindAsync(filter).ConfigureAwait(false)).AnyAsync().ConfigureAwait(false);
                     }
@@ -473,18 +473,18 @@ namespace RENRILIO.CoreLib.Services.Repositories
         /// </summary>
         internal virtual async Task<List<(RENRILIOId, bool)>> CheckPatientsEntities(UInt64 patientId, IEnumerable<RENRILIOId> entitiesIds, RENRILIODataStatus? status = null, bool forceMongo = false)
         {
-            var _box = this._boxFactory.GetBox();
+            var box = _boxFactory.GetBox();
             try
             {
                 if (!forceMongo)
                 {
                     Int64? intStatus = null;
                     if (status != null) intStatus = (Int64)status;
-                    var argfWh = "check_patients_entities";
-                    using (var sensor = _measuringComplex?.GetHistogram("renrilio_" + argfWh))
+                    var functionName = "check_patients_entities";
+                    using (var sensor = _measurerProvider?.GetHistogram("renrilio_" + functionName))
                     {
-                        if (_box == null) throw new Exception("Bad box!");
-                        return (await _box.Call<TarantoolTuple<UInt64, Int64?, byte[][]>, TarantoolTuple<byte[], bool>[]>(argfWh, TarantoolTuple.Create(patientId, intStatus, entitiesIds.Select(e => e.ToByteArray()).ToArray())).ConfigureAwait(false))
+                        if (box == null) throw new Exception("Bad box!");
+                        return (await box.Call<TarantoolTuple<UInt64, Int64?, byte[][]>, TarantoolTuple<byte[], bool>[]>(functionName, TarantoolTuple.Create(patientId, intStatus, entitiesIds.Select(e => e.ToByteArray()).ToArray())).ConfigureAwait(false))
                             .Data[0].Select(d => (new RENRILIOId(d.Item1), d.Item2)).ToList();
                     }
                 }
@@ -493,8 +493,8 @@ namespace RENRILIO.CoreLib.Services.Repositories
                     FilterDefinition<RENRILIORecord> filter = Filter.Eq(r => r.PatientId, patientId);
                     filter &= Filter.In(r => r.EndId, entitiesIds);
                     if (status != null) filter &= Filter.Eq(r => r.Status, status.Value);
-                    var argfWh = "check_patients_entities_mongo";
-                    using (var sensor = _measuringComplex?.GetHistogram("renrilio_" + argfWh))
+                    var functionName = "check_patients_entities_mongo";
+                    using (var sensor = _measurerProvider?.GetHistogram("renrilio_" + functionName))
                     {
                         // Only EndIds are projected. Contains is a linear scan, so cost grows as
                         // requested × found.
@@ -554,25 +554,25 @@ namespace RENRILIO.CoreLib.Services.Repositories
         }
         #region getters
         /// <summary>
-        /// Loads records through the given Tarantool function. With feelData, the BSON body of
+        /// Loads records through the given Tarantool function. With fillData, the BSON body of
         /// JSON-typed records is then read from Mongo.
         /// </summary>
-        internal virtual async Task<IEnumerable<RENRILIORecord>> GetRecordsById(RENRILIOId id, GetRecordsByIdFuncNames funcName, bool feelData = false)
+        internal virtual async Task<IEnumerable<RENRILIORecord>> GetRecordsById(RENRILIOId id, GetRecordsByIdFuncNames funcName, bool fillData = false)
         {
-            var _box = this._boxFactory.GetBox();
+            var box = _boxFactory.GetBox();
             try
             {
-                using (var sensor2 = _measuringComplex?.GetHistogram("renrilio_" + funcName.ToString()))
+                using (var sensor = _measurerProvider?.GetHistogram("renrilio_" + funcName.ToString()))
                 {
-                    if (_box == null) throw new Exception("Bad box!");
-                    var renrilioRecordsTuple = await _box.Call<TarantoolTuple<byte[]>,
+                    if (box == null) throw new Exception("Bad box!");
+                    var renrilioRecordsTuple = await box.Call<TarantoolTuple<byte[]>,
                         TarantoolTuple<TarantoolTuple<byte[], byte[], byte[], byte[], byte[], byte[]>, TarantoolTuple<UInt64, UInt64?, UInt64?, UInt64?>, TarantoolTuple<Int64, long>, TarantoolTuple<Int64, byte[], long>, TarantoolTuple<UInt64?, double?, double?, double?, double?, byte[]>>[]>(
                             funcName.ToString(),
                             TarantoolTuple.Create(id.ToByteArray())).ConfigureAwait(false);
 
                     var renrilioRecordsResult = renrilioRecordsTuple.Data[0].Select(t => new RENRILIORecord(t));
 
-                    return feelData ? await FeelData(renrilioRecordsResult).ConfigureAwait(false) : renrilioRecordsResult;
+                    return fillData ? await FillData(renrilioRecordsResult).ConfigureAwait(false) : renrilioRecordsResult;
                 }
             }
             catch (Exception ex)
@@ -586,33 +586,33 @@ namespace RENRILIO.CoreLib.Services.Repositories
         /// The active records are the patient's mask at the current UTC moment, built through the
         /// Tarantool router.
         /// </summary>
-        internal virtual async Task<IEnumerable<RENRILIORecord>> GetPatientsActiveRecords(UInt64 patientId, bool feelData = false, bool headerOnly = false)
+        internal virtual async Task<IEnumerable<RENRILIORecord>> GetPatientsActiveRecords(UInt64 patientId, bool fillData = false, bool headerOnly = false)
         {
-            if (headerOnly) return (await GetPatientMask(patientId, DateTime.UtcNow, GetPatientMaskFuncNames.get_pat_mask_router, feelData).ConfigureAwait(false)).Where(r => r.IsHeader);
-            else return await GetPatientMask(patientId, DateTime.UtcNow, GetPatientMaskFuncNames.get_pat_mask_router, feelData).ConfigureAwait(false);
+            if (headerOnly) return (await GetPatientMask(patientId, DateTime.UtcNow, GetPatientMaskFuncNames.get_pat_mask_router, fillData).ConfigureAwait(false)).Where(r => r.IsHeader);
+            else return await GetPatientMask(patientId, DateTime.UtcNow, GetPatientMaskFuncNames.get_pat_mask_router, fillData).ConfigureAwait(false);
         }
-        internal virtual async Task<IEnumerable<RENRILIORecord>> GetPatientsRecordsByStatusAndEntity(UInt64 patientId, RENRILIODataStatus? status, RENRILIOId entity, GetRecordsForPatientsFuncNames funcName, bool feelData = false)
+        internal virtual async Task<IEnumerable<RENRILIORecord>> GetPatientsRecordsByStatusAndEntity(UInt64 patientId, RENRILIODataStatus? status, RENRILIOId entity, GetRecordsForPatientsFuncNames funcName, bool fillData = false)
         {
-            var sensor = _measuringComplex?.GetHistogram("renrilio_" + funcName.ToString());
+            var sensor = _measurerProvider?.GetHistogram("renrilio_" + funcName.ToString());
             try
             {
-                var _box = this._boxFactory.GetBox();
+                var box = _boxFactory.GetBox();
                 try
                 {
 
                     Int64? intStatus = null;
                     if (status != null) intStatus = (Int64)status;
 
-                    if (_box == null) throw new Exception("Bad box!");
+                    if (box == null) throw new Exception("Bad box!");
 
-                    var recordsTarantoolTuple = (await _box.Call<TarantoolTuple<UInt64, Int64?, byte[]>,
+                    var recordsTarantoolTuple = (await box.Call<TarantoolTuple<UInt64, Int64?, byte[]>,
                         TarantoolTuple<TarantoolTuple<byte[], byte[], byte[], byte[], byte[], byte[]>, TarantoolTuple<UInt64, UInt64?, UInt64?, UInt64?>, TarantoolTuple<Int64, long>, TarantoolTuple<Int64, byte[], long>, TarantoolTuple<UInt64?, double?, double?, double?, double?, byte[]>>[]>
                         (funcName.ToString(),
                             TarantoolTuple.Create(patientId, intStatus, entity.ToByteArray())).ConfigureAwait(false)).Data[0];
 
                     var recordsResult = recordsTarantoolTuple.Select(t => new RENRILIORecord(t));
 
-                    return feelData ? await FeelData(recordsResult).ConfigureAwait(false) : recordsResult;
+                    return fillData ? await FillData(recordsResult).ConfigureAwait(false) : recordsResult;
                 }
                 catch (Exception ex)
                 {
@@ -630,14 +630,14 @@ namespace RENRILIO.CoreLib.Services.Repositories
         /// Returns the records that existed for the patient at the given moment. Mongo is used when
         /// forced or when a Mongo function name is given, and Tarantool otherwise.
         /// </summary>
-        internal virtual async Task<IEnumerable<RENRILIORecord>> GetPatientMask(UInt64 patientId, DateTime timestamp, GetPatientMaskFuncNames funcName, bool feelData = false, bool forceMongo = false)
+        internal virtual async Task<IEnumerable<RENRILIORecord>> GetPatientMask(UInt64 patientId, DateTime timestamp, GetPatientMaskFuncNames funcName, bool fillData = false, bool forceMongo = false)
         {
-            var _box = this._boxFactory.GetBox();
+            var box = _boxFactory.GetBox();
             try
             {
                 if (forceMongo || funcName == GetPatientMaskFuncNames.get_pat_mask_mongo || funcName == GetPatientMaskFuncNames.get_pat_mask_mongo_headers)
                 {
-                    using (var sensor = _measuringComplex?.GetHistogram("renrilio_" + funcName.ToString()))
+                    using (var sensor = _measurerProvider?.GetHistogram("renrilio_" + funcName.ToString()))
                     {
                         var filter = Builders<RENRILIORecord>.Filter.Eq(r => r.PatientId, patientId);
                         // A record belongs to the mask if it was created at or before the moment
@@ -656,39 +656,39 @@ namespace RENRILIO.CoreLib.Services.Repositories
                 else
                 {
                     var argPatId = RENRILIORecord.GetPatientId(patientId);
-                    var utcTicks = RENRILIORecord.GetTime(timestamp);
-                    var argfWh = funcName.ToString();
+                    var unixSeconds = RENRILIORecord.GetTime(timestamp);
+                    var functionName = funcName.ToString();
                     // Router functions take the raw patient id, its RENRILIORecord.GetPatientId form
                     // and GetTime of the moment. The other functions take the patient id and raw
                     // ticks.
                     if (funcName == GetPatientMaskFuncNames.get_pat_mask_router || funcName == GetPatientMaskFuncNames.get_pat_mask_router_headers)
                     {
-                        using (var sensor = _measuringComplex?.GetHistogram("renrilio_" + argfWh))
+                        using (var sensor = _measurerProvider?.GetHistogram("renrilio_" + functionName))
                         {
-                            if (_box == null) throw new Exception("Bad box!");
-                            var resultsVoid = (await _box.Call<TarantoolTuple<UInt64, double, double>,
+                            if (box == null) throw new Exception("Bad box!");
+                            var tuples = (await box.Call<TarantoolTuple<UInt64, double, double>,
                                 TarantoolTuple<TarantoolTuple<byte[], byte[], byte[], byte[], byte[], byte[]>, TarantoolTuple<UInt64, UInt64?, UInt64?, UInt64?>, TarantoolTuple<Int64, long>, TarantoolTuple<Int64, byte[], long>, TarantoolTuple<UInt64?, double?, double?, double?, double?, byte[]>>[]>(
-                                    argfWh,
-                                    TarantoolTuple.Create(patientId, argPatId, utcTicks)).ConfigureAwait(false)).Data[0];
+                                    functionName,
+                                    TarantoolTuple.Create(patientId, argPatId, unixSeconds)).ConfigureAwait(false)).Data[0];
 
-                            var results = resultsVoid.Select(t => new RENRILIORecord(t));
+                            var results = tuples.Select(t => new RENRILIORecord(t));
 
-                            return feelData ? await FeelData(results).ConfigureAwait(false) : results;
+                            return fillData ? await FillData(results).ConfigureAwait(false) : results;
                         }
                     }
                     else
                     {
-                        using (var sensor = _measuringComplex?.GetHistogram("renrilio_" + argfWh))
+                        using (var sensor = _measurerProvider?.GetHistogram("renrilio_" + functionName))
                         {
-                            if (_box == null) throw new Exception("Bad box!");
-                            var resultsVoid = (await _box.Call<TarantoolTuple<UInt64, Int64>,
+                            if (box == null) throw new Exception("Bad box!");
+                            var tuples = (await box.Call<TarantoolTuple<UInt64, Int64>,
                                 TarantoolTuple<TarantoolTuple<byte[], byte[], byte[], byte[], byte[], byte[]>, TarantoolTuple<UInt64, UInt64?, UInt64?, UInt64?>, TarantoolTuple<Int64, long>, TarantoolTuple<Int64, byte[], long>, TarantoolTuple<UInt64?, double?, double?, double?, double?, byte[]>>[]>
-                            (argfWh,
+                            (functionName,
                                 TarantoolTuple.Create(patientId, timestamp.Ticks)).ConfigureAwait(false)).Data[0];
 
-                            var results = resultsVoid.Select(t => new RENRILIORecord(t));
+                            var results = tuples.Select(t => new RENRILIORecord(t));
 
-                            return feelData ? await FeelData(results).ConfigureAwait(false) : results;
+                            return fillData ? await FillData(results).ConfigureAwait(false) : results;
                         }
                     }
                 }
@@ -707,7 +707,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
         internal virtual async Task<IEnumerable<RENRILIORecord>> GetPatientRecordsForPeriod(UInt64 patientId, DateTime? minTime, DateTime? maxTime, int? limit = null, int? skip = null, bool feelProtos = false, bool headerOnly = false)
         {
             var funcName = "GetPatientRecordsForPeriod";
-            var sensor1 = _measuringComplex?.GetHistogram($"renrilio_{funcName}");
+            var sensor = _measurerProvider?.GetHistogram($"renrilio_{funcName}");
             try
             {
                 FilterDefinition<RENRILIORecord> filter = Filter.Eq(r => r.PatientId, patientId);
@@ -726,7 +726,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
             }
             finally
             {
-                sensor1?.Dispose();
+                sensor?.Dispose();
             }
         }
         #endregion
@@ -734,29 +734,29 @@ namespace RENRILIO.CoreLib.Services.Repositories
         /// Fills BsonValue for records whose ParsingPromt is JSON by reading their bodies from
         /// Mongo. Other records are returned unchanged.
         /// </summary>
-        internal virtual async Task<IEnumerable<RENRILIORecord>> FeelData(IEnumerable<RENRILIORecord> records)
+        internal virtual async Task<IEnumerable<RENRILIORecord>> FillData(IEnumerable<RENRILIORecord> records)
         {
             try
             {
                 // The records are materialized once so that the assignments below change the
                 // returned objects and not fresh copies from a deferred sequence.
-                var tmp = records.ToList();
+                var result = records.ToList();
                 var recordsForMongo = records.Where(r => r.ParsingPromt.BsonContentType == BsonContentType.Json).ToList();
                 var ids = recordsForMongo.Select(r => r.Id).ToList();
                 if (recordsForMongo.Any())
                 {
-                    using (var sensor2 = _measuringComplex?.GetHistogram("renrilio_read_from_mongo"))
+                    using (var sensor = _measurerProvider?.GetHistogram("renrilio_read_from_mongo"))
                     {
-                        foreach (var recor in await _mongoCollection.Find(Builders<RENRILIORecord>.Filter.In(r => r.Id, ids)).Project(Projections.BsonProjection).ToListAsync().ConfigureAwait(false))
+                        foreach (var bsonRecord in await _mongoCollection.Find(Builders<RENRILIORecord>.Filter.In(r => r.Id, ids)).Project(Projections.BsonProjection).ToListAsync().ConfigureAwait(false))
                         {
                             // This matches the Mongo results back by Id. The first record with
                             // that Id receives the body.
-                            var index = tmp.FindIndex(r => r.Id == recor.Id);
-                            tmp[index].BsonValue = recor.BsonValue;
+                            var index = result.FindIndex(r => r.Id == bsonRecord.Id);
+                            result[index].BsonValue = bsonRecord.BsonValue;
                         }
                     }
                 }
-                return tmp;
+                return result;
             }
             catch (Exception ex)
             {

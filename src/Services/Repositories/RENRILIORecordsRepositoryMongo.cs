@@ -21,20 +21,20 @@ namespace RENRILIO.CoreLib.Services.Repositories
     /// </summary>
     public class RENRILIORecordsRepositoryMongo : RENRILIORecordsRepository
     {
-        internal RENRILIORecordsRepositoryMongo(IBoxFactory boxFactory, IMeasurerProvider measuringComplex, MongoClient mongoClient)
-            : base(boxFactory, measuringComplex, mongoClient) { }
+        internal RENRILIORecordsRepositoryMongo(IBoxFactory boxFactory, IMeasurerProvider measurerProvider, MongoClient mongoClient)
+            : base(boxFactory, measurerProvider, mongoClient) { }
 
         /// <summary>
         /// Uses BoxFactoryErsatz as the box factory when none is supplied.
         /// </summary>
-        internal RENRILIORecordsRepositoryMongo(IMeasurerProvider measuringComplex, MongoClient mongoClient)
-            : this(new BoxFactoryErsatz(), measuringComplex, mongoClient) { }
+        internal RENRILIORecordsRepositoryMongo(IMeasurerProvider measurerProvider, MongoClient mongoClient)
+            : this(new BoxFactoryErsatz(), measurerProvider, mongoClient) { }
 
         internal override async Task AddRecords(IEnumerable<RENRILIORecord> records)
         {
             // The histogram is disposed at the end of the method, which records the elapsed time
             // as the operation's duration.
-            using var sensor = _measuringComplex?.GetHistogram($"renrilio_add_records_mongo");
+            using var sensor = _measurerProvider?.GetHistogram($"renrilio_add_records_mongo");
             try
             {
                 using var session = await _mongoClient.StartSessionAsync();
@@ -62,7 +62,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
 
         internal override async Task ReplaceRecords(IEnumerable<RENRILIORecord> records, IEnumerable<RENRILIOId> ids, ulong autor, RENRILIODataStatus? status, bool byHeader = false)
         {
-            using var sensor = _measuringComplex?.GetHistogram($"renrilio_replace_records_mongo");
+            using var sensor = _measurerProvider?.GetHistogram($"renrilio_replace_records_mongo");
             try
             {
                 using var session = await _mongoClient.StartSessionAsync();
@@ -118,7 +118,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
         {
             // The histogram name is built from funcName, so each caller's function name is timed
             // separately.
-            using var sensor = _measuringComplex?.GetHistogram($"renrilio_{funcName}_mongo");
+            using var sensor = _measurerProvider?.GetHistogram($"renrilio_{funcName}_mongo");
             try
             {
                 using var session = await _mongoClient.StartSessionAsync();
@@ -218,26 +218,24 @@ namespace RENRILIO.CoreLib.Services.Repositories
                 try
                 {
                     session.StartTransaction();
-                    var cancellatonTime = DateTime.UtcNow;
-                    // This holds an update definition despite its name; the filter is built
-                    // separately in each branch.
-                    var filter = Builders<RENRILIORecord>.Update.Set(r => r.CancellationTime, cancellatonTime);
+                    var cancellationTime = DateTime.UtcNow;
+                    var update = Builders<RENRILIORecord>.Update.Set(r => r.CancellationTime, cancellationTime);
                     if (newStatus != null)
                     {
-                        filter = filter.Set(r => r.Status, newStatus.Value);
+                        update = update.Set(r => r.Status, newStatus.Value);
                     }
 
                     if(cancellationFuncs == CancellationFuncName.cancell_records_by_ids)
                     {
                         await _mongoCollection.UpdateManyAsync(session,
-                        Builders<RENRILIORecord>.Filter.In(r => r.Id, ids), filter);
+                        Builders<RENRILIORecord>.Filter.In(r => r.Id, ids), update);
                     }
                     else
                     {
                         // HeaderId is nullable, so the ids are lifted to RENRILIOId? for the In filter
                         // to type-check against that field.
                         await _mongoCollection.UpdateManyAsync(session,
-                        Builders<RENRILIORecord>.Filter.In(r => r.HeaderId, ids.Select(i => (RENRILIOId?)i)), filter);
+                        Builders<RENRILIORecord>.Filter.In(r => r.HeaderId, ids.Select(i => (RENRILIOId?)i)), update);
                     }
 
                     await session.CommitTransactionAsync();
@@ -262,8 +260,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
         {
             try
             {
-                var msr = _measuringComplex?.GetHistogram("renrilio_check_patients_entity_mongo");
-                using (msr)
+                using (var sensor = _measurerProvider?.GetHistogram("renrilio_check_patients_entity_mongo"))
                 {
                     var filter = Builders<RENRILIORecord>.Filter.Eq(r => r.PatientId, patientId);
                     filter &= Builders<RENRILIORecord>.Filter.Eq(r => r.EndId, entityId);
@@ -291,8 +288,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
         {
             try
             {
-                var msr = _measuringComplex?.GetHistogram("renrilio_check_patients_entities_mongo");
-                using (msr)
+                using (var sensor = _measurerProvider?.GetHistogram("renrilio_check_patients_entities_mongo"))
                 {
                     var filter = Builders<RENRILIORecord>.Filter.Eq(r => r.PatientId, patientId);
                     filter &= Builders<RENRILIORecord>.Filter.In(r => r.EndId, entitiesIds);
@@ -304,15 +300,15 @@ namespace RENRILIO.CoreLib.Services.Repositories
                     // Only the EndId projection is fetched, so the membership test below compares
                     // ids rather than whole records.
                     var result = await _mongoCollection.Find(filter).Project(Projections.EndIdProjection).ToListAsync();
-                    var toProcces = new List<(RENRILIOId entityId, bool exists)>();
+                    var checks = new List<(RENRILIOId entityId, bool exists)>();
                     foreach (var id in entitiesIds)
                     {
                         // The lookup is a linear List.Contains, so the work grows with input count
                         // times match count.
-                        toProcces.Add((id, result.Contains(id)));
+                        checks.Add((id, result.Contains(id)));
                     }
 
-                    return toProcces;
+                    return checks;
                 }
             }
             catch (Exception ex)
@@ -350,8 +346,8 @@ namespace RENRILIO.CoreLib.Services.Repositories
         {
             // AllowDiskUse lets pipeline stages spill to temporary disk storage instead of failing
             // when they reach the server's per-stage memory limit.
-            var mab = func(_mongoCollection.Aggregate(new AggregateOptions { AllowDiskUse = true }));
-            return await mab.ToListAsync();
+            var aggregateFluent = func(_mongoCollection.Aggregate(new AggregateOptions { AllowDiskUse = true }));
+            return await aggregateFluent.ToListAsync();
         }
 
         /// <summary>
@@ -361,11 +357,11 @@ namespace RENRILIO.CoreLib.Services.Repositories
         internal override async Task<IEnumerable<RENRILIORecord>> GetRecordsById(
             RENRILIOId id,
             GetRecordsByIdFuncNames funcName,
-            bool feelData = false)
+            bool fillData = false)
         {
             try
             {
-                using var sensor = _measuringComplex?.GetHistogram($"renrilio_{funcName}_mongo");
+                using var sensor = _measurerProvider?.GetHistogram($"renrilio_{funcName}_mongo");
                 if (funcName == GetRecordsByIdFuncNames.get_records_by_header_id)
                 {
                     return await (await _mongoCollection.FindAsync(Builders<RENRILIORecord>.Filter.Where(r => r.HeaderId == id))).ToListAsync();
@@ -382,15 +378,15 @@ namespace RENRILIO.CoreLib.Services.Repositories
             }
         }
 
-        internal override async Task<IEnumerable<RENRILIORecord>> GetPatientsActiveRecords(ulong patientId, bool feelData = false, bool headerOnly = false)
+        internal override async Task<IEnumerable<RENRILIORecord>> GetPatientsActiveRecords(ulong patientId, bool fillData = false, bool headerOnly = false)
         {
             if(headerOnly)
             {
                 // Active records are the mask taken at the current UTC time. headerOnly narrows
                 // the fetched set in memory.
-                return (await GetPatientMask(patientId, DateTime.UtcNow, GetPatientMaskFuncNames.get_pat_mask_router, feelData)).Where(r => r.IsHeader);
+                return (await GetPatientMask(patientId, DateTime.UtcNow, GetPatientMaskFuncNames.get_pat_mask_router, fillData)).Where(r => r.IsHeader);
             }
-            return await GetPatientMask(patientId, DateTime.UtcNow, GetPatientMaskFuncNames.get_pat_mask_router, feelData);
+            return await GetPatientMask(patientId, DateTime.UtcNow, GetPatientMaskFuncNames.get_pat_mask_router, fillData);
         }
 
         internal override async Task<IEnumerable<RENRILIORecord>> GetPatientsRecordsByStatusAndEntity(
@@ -398,9 +394,9 @@ namespace RENRILIO.CoreLib.Services.Repositories
             RENRILIODataStatus? status,
             RENRILIOId entity,
             GetRecordsForPatientsFuncNames funcName,
-            bool feelData = false)
+            bool fillData = false)
         {
-            using var sensor = _measuringComplex?.GetHistogram($"renrilio_{funcName}_mongo");
+            using var sensor = _measurerProvider?.GetHistogram($"renrilio_{funcName}_mongo");
             try
             {
                 if (status != null)
@@ -437,13 +433,12 @@ namespace RENRILIO.CoreLib.Services.Repositories
             ulong patientId,
             DateTime timestamp,
             GetPatientMaskFuncNames funcName,
-            bool feelData = false,
+            bool fillData = false,
             bool forceMongo = false)
         {
             try
             {
-                var msr = _measuringComplex?.GetHistogram($"renrilio_{funcName}_mongo");
-                using (msr)
+                using (var sensor = _measurerProvider?.GetHistogram($"renrilio_{funcName}_mongo"))
                 {
                     var filter = Builders<RENRILIORecord>.Filter.Eq(r => r.PatientId, patientId);
                     filter &= Builders<RENRILIORecord>.Filter.Lte(r => r.CreationTime, timestamp);
@@ -483,8 +478,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
         {
             try
             {
-                var msr = _measuringComplex?.GetHistogram($"renrilio_{nameof(GetPatientRecordsForPeriod)}");
-                using (msr)
+                using (var sensor = _measurerProvider?.GetHistogram($"renrilio_{nameof(GetPatientRecordsForPeriod)}"))
                 {
                     // Each non-null bound on CreationTime is inclusive. A null bound leaves that
                     // side open, so with both null every record of the patient is returned.
