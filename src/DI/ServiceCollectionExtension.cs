@@ -1,6 +1,5 @@
 using RENRILIO.CoreLib.Constants;
 using RENRILIO.CoreLib.Services;
-using RENRILIO.CoreLib.Services.Repositories;
 using Microsoft.Extensions.DependencyInjection;
 using SM.Measurer;
 
@@ -34,8 +33,7 @@ namespace RENRILIO.CoreLib.DI
 
             // The repository shares the measurer from Create, so both report through the same
             // IMeasurerProvider.
-            RENRILIORecordsRepository repos = RENRILIOFactory.CreateRepo(tarantoolConnectionString, mongoDBConnectionString, measurerProvider);
-            services.AddSingleton(repos);
+            services.AddSingleton(RENRILIOFactory.CreateRepo(tarantoolConnectionString, mongoDBConnectionString, measurerProvider));
             services.AddSingleton(new RENRILIOFactory.Settings(tarantoolConnectionString, mongoDBConnectionString));
             services.AddSingleton<IMeasurerProvider>(measurerProvider);
             return services;

@@ -103,7 +103,7 @@ namespace RENRILIO.CoreLib.Data
         /// keeps every defined value.
         /// </summary>
         public byte[] ToByteArray()
-            => new byte[] { (byte)ValueContentType, (byte)BsonContentType, (byte)ValueAContentType, (byte)(ValueBContentType), (byte)ValueCContentType, (byte)ValueDContentType };
+            => new byte[] { (byte)ValueContentType, (byte)BsonContentType, (byte)ValueAContentType, (byte)ValueBContentType, (byte)ValueCContentType, (byte)ValueDContentType };
 
         /// <summary>
         /// Stores the hint as a BSON binary value holding the six bytes from ToByteArray.

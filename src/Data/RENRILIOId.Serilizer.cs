@@ -29,9 +29,8 @@ namespace RENRILIO.CoreLib.Data
             {
                 // Any value that is not an RENRILIOId writes nothing, so no field value is
                 // produced.
-                if (value is RENRILIOId)
+                if (value is RENRILIOId obj)
                 {
-                    var obj = (RENRILIOId)value;
                     context.Writer.WriteBytes(obj.ToByteArray());
                 }
             }

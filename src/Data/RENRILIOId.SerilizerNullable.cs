@@ -28,9 +28,8 @@ namespace RENRILIO.CoreLib.Data
             {
                 // A boxed nullable with a value boxes as a plain RENRILIOId, so this type test
                 // catches it. A null reference falls through to WriteNull.
-                if(value is RENRILIOId)
+                if(value is RENRILIOId obj)
                 {
-                    var obj = (RENRILIOId)value;
                     context.Writer.WriteBytes(obj.ToByteArray());
                     return;
                 }
@@ -52,7 +51,7 @@ namespace RENRILIO.CoreLib.Data
                 if (context.Reader.GetCurrentBsonType() == BsonType.Binary)
                     return new RENRILIOId(context.Reader.ReadBytes());
                 context.Reader.ReadNull();
-                return (RENRILIOId?)null;
+                return null;
             }
         }
     }

@@ -15,13 +15,11 @@ namespace RENRILIO.CoreLib.Services
     /// </summary>
     public class EventBusManager : IEventBusManager
     {
-        private readonly MongoClient _client;
         private readonly IMongoCollection<RENRILIORecordsTreeFilter> _filtersCollection;
 
         public EventBusManager(MongoClient mongoClient)
         {
             _filtersCollection = mongoClient.GetDatabase(SystemConstants.MongoDatabaseName).GetCollection<RENRILIORecordsTreeFilter>(SystemConstants.FiltersCollection);
-            _client = mongoClient;
             // The class map is global to the driver and may be registered only once, so a second
             // instance would fail without this check.
             if (!BsonClassMap.IsClassMapRegistered(typeof(RENRILIORecordsTreeFilter)))

@@ -163,20 +163,12 @@ namespace RENRILIO.CoreLib.Services
         {
             MapClassesIfNeed();
 
-            var repo = CreateRepo(_settings.TarantoolConnectionString, _settings.MongoDbConnectionString, _measurerProvider);
-
-            _repo = repo;
+            _repo = CreateRepo(_settings.TarantoolConnectionString, _settings.MongoDbConnectionString, _measurerProvider);
 
             // Unlike the static Create, this calls the logger factory directly, so a null
             // loggerFactory fails here with a NullReferenceException.
-            var logger = _loggerFactory.CreateLogger<RENRILIOReader>();
-            var loggerWriter = _loggerFactory.CreateLogger<RENRILIOWriter>();
-
-            var reader = new RENRILIOReader(repo, logger);
-            var writer = new RENRILIOWriter(repo, loggerWriter);
-
-            _reader = reader;
-            _writer = writer;
+            _reader = new RENRILIOReader(_repo, _loggerFactory.CreateLogger<RENRILIOReader>());
+            _writer = new RENRILIOWriter(_repo, _loggerFactory.CreateLogger<RENRILIOWriter>());
         }
 
         internal static RENRILIORecordsRepository CreateRepo(string tntCnnStr, string mongoCnnStr,
@@ -195,12 +187,12 @@ namespace RENRILIO.CoreLib.Services
                 // An unknown switch value falls back to the Mongo repository.
                 case RENRILIORecordsRepository.RepoType.Mongo:
 
-                    var mongo2 = new MongoClient(mongoCnnStr);
+                    var mongoClient = new MongoClient(mongoCnnStr);
 
                     MapClassesIfNeed();
 
                     return new RENRILIORecordsRepositoryMongo(
-                        measurerProvider, mongo2);
+                        measurerProvider, mongoClient);
             }
         }
 

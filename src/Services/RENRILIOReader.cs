@@ -69,7 +69,7 @@ namespace RENRILIO.CoreLib.Services
             try
             {
                 _logger?.LogDebug(id, "{patientId} {status} {feelProtos} {entity}", patientId, status, feelProtos, entity);
-                return await _renriLioRecordsRepository.GetPatientsRecordsByStatusAndEntity(patientId, status, (RENRILIOId)entity, GetRecordsForPatientsFuncNames.get_pat_status_entity, feelProtos);
+                return await _renriLioRecordsRepository.GetPatientsRecordsByStatusAndEntity(patientId, status, entity, GetRecordsForPatientsFuncNames.get_pat_status_entity, feelProtos);
             }
             catch (Exception ex)
             {
@@ -83,7 +83,7 @@ namespace RENRILIO.CoreLib.Services
             try
             {
                 _logger?.LogDebug(id, "{headerId} {feelProtos}", headerId, feelProtos);
-                return await _renriLioRecordsRepository.GetRecordsById(headerId, GetRecordsByIdFuncNames.get_records_by_header_id, feelProtos); ;
+                return await _renriLioRecordsRepository.GetRecordsById(headerId, GetRecordsByIdFuncNames.get_records_by_header_id, feelProtos);
             }
             catch (Exception ex)
             {
@@ -108,7 +108,7 @@ namespace RENRILIO.CoreLib.Services
             }
         }
         public async Task<IEnumerable<RENRILIORecord>> GetPatientsData(ulong patientId, ulong entity, RENRILIODataStatus? status = null, bool feelProtos = false) =>
-            await _renriLioRecordsRepository.GetPatientsRecordsByStatusAndEntity(patientId, status, (RENRILIOId)entity, GetRecordsForPatientsFuncNames.get_pat_status_entity, feelProtos);
+            await _renriLioRecordsRepository.GetPatientsRecordsByStatusAndEntity(patientId, status, entity, GetRecordsForPatientsFuncNames.get_pat_status_entity, feelProtos);
 
         public async Task<IEnumerable<RENRILIORecord>> GetPatientRecordsByPeriod(ulong patientId, DateTime? minTime, DateTime? maxTime, int? limit = null, int? skip = null, bool feelProtos = false, bool headerOnly = false) =>
           await _renriLioRecordsRepository.GetPatientRecordsForPeriod(patientId, minTime, maxTime, limit, skip, feelProtos, headerOnly);
@@ -368,11 +368,10 @@ namespace RENRILIO.CoreLib.Services
 
         public async Task<StatResult> GetStatisticByFilterLite(FilterExtendedForLite filter, StatisticRequestType reqType = StatisticRequestType.CountEndIds)
         {
-            IEnumerable<RENRILIORecord.RENRILIORecordEntityProjection> res = Array.Empty<RENRILIORecord.RENRILIORecordEntityProjection>();
-            res = await _renriLioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).SetFinalGrouping(reqType));
+            var res = await _renriLioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).SetFinalGrouping(reqType));
             // Grouping by entity can produce a null Id. In that case the row's EndId is used as
             // the entity instead.
-            return new StatResult { Result = res.Select(r => new StatElement { Entity = r.Id == null ? (RENRILIOId)r.EndId : (RENRILIOId)(ulong)r.Id, Value = r.Value1.GetValueOrDefault(), Count = r.Count }).ToList() };
+            return new StatResult { Result = res.Select(r => new StatElement { Entity = r.Id == null ? r.EndId : r.Id.Value, Value = r.Value1.GetValueOrDefault(), Count = r.Count }).ToList() };
         }
 
         public Task<IEnumerable<DoctorChart>> GetDoctorsStatistic(IEnumerable<ulong> doctorsIds, IEnumerable<RENRILIOId> entitiesForCount, DateTime startTime, DateTime endTime)

@@ -46,7 +46,7 @@ namespace RENRILIO.CoreLib.Services
                 DoctorId = RENRILIOConstants.SystemDoctor,
                 ClinicId = RENRILIOConstants.SystemLPU,
                 Type = RENRILIODataType.Protocol,
-                ParsingPromt = new(default(ValueContentType), BsonContentType.Json, default(ValueAContentType), default(ValueBContentType), default(ValueCContentType), default(ValueDContentType))
+                ParsingPromt = new(bsonContentType: BsonContentType.Json)
             };
             // Goes through the full tree validation, so this single record must pass the same
             // checks as any batch.

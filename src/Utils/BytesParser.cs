@@ -17,7 +17,6 @@ namespace RENRILIO.CoreLib.Utils
             enc = Encoding.UTF8;
             if (bytes.Length >= 1 && bytes[0] == 1)
             {
-                enc = Encoding.UTF8;
                 return true;
             }
 

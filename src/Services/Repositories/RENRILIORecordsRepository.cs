@@ -645,8 +645,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
                         // are not cancelled having a CancellationTime at or beyond any queried
                         // moment.
                         filter &= Builders<RENRILIORecord>.Filter.Lte(r => r.CreationTime, timestamp);
-                        var e = Builders<RENRILIORecord>.Filter.Gte(r => r.CancellationTime, timestamp);
-                        filter &= e;
+                        filter &= Builders<RENRILIORecord>.Filter.Gte(r => r.CancellationTime, timestamp);
                         // The records go through GetRecordsByFilter, so their status and
                         // cancellation time reflect the latest log.
                         var result = await GetRecordsByFilter(filter, default, default);
@@ -706,8 +705,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
         /// </summary>
         internal virtual async Task<IEnumerable<RENRILIORecord>> GetPatientRecordsForPeriod(UInt64 patientId, DateTime? minTime, DateTime? maxTime, int? limit = null, int? skip = null, bool feelProtos = false, bool headerOnly = false)
         {
-            var funcName = "GetPatientRecordsForPeriod";
-            var sensor = _measurerProvider?.GetHistogram($"renrilio_{funcName}");
+            var sensor = _measurerProvider?.GetHistogram($"renrilio_{nameof(GetPatientRecordsForPeriod)}");
             try
             {
                 FilterDefinition<RENRILIORecord> filter = Filter.Eq(r => r.PatientId, patientId);

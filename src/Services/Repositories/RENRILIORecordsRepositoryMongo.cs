@@ -232,10 +232,8 @@ namespace RENRILIO.CoreLib.Services.Repositories
                     }
                     else
                     {
-                        // HeaderId is nullable, so the ids are lifted to RENRILIOId? for the In filter
-                        // to type-check against that field.
                         await _mongoCollection.UpdateManyAsync(session,
-                        Builders<RENRILIORecord>.Filter.In(r => r.HeaderId, ids.Select(i => (RENRILIOId?)i)), update);
+                        Builders<RENRILIORecord>.Filter.In(r => r.HeaderId, ids), update);
                     }
 
                     await session.CommitTransactionAsync();
@@ -442,8 +440,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
                 {
                     var filter = Builders<RENRILIORecord>.Filter.Eq(r => r.PatientId, patientId);
                     filter &= Builders<RENRILIORecord>.Filter.Lte(r => r.CreationTime, timestamp);
-                    var f = Builders<RENRILIORecord>.Filter.Gte(r => r.CancellationTime, timestamp);
-                    filter &= f;
+                    filter &= Builders<RENRILIORecord>.Filter.Gte(r => r.CancellationTime, timestamp);
 
                     var result = await GetRecordsByFilter(filter, null, null);
 
