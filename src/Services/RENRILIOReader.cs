@@ -20,17 +20,17 @@ namespace RENRILIO.CoreLib.Services
 {
     public class RENRILIOReader : IEMCReader
     {
-        private readonly RENRILIORecordsRepository _renriLioRecordsRepository;
+        private readonly RENRILIORecordsRepository _renrilioRecordsRepository;
 
         private readonly ILogger<RENRILIOReader> _logger;
 
         public RENRILIOReader(RENRILIORecordsRepository repo, ILogger<RENRILIOReader> logger)
         {
-            _renriLioRecordsRepository = repo;
+            _renrilioRecordsRepository = repo;
             _logger = logger;
         }
 
-        public async Task<bool> CheckPatientsEntity(ulong patientId, RENRILIOId entityId, RENRILIODataStatus? status = null) => await _renriLioRecordsRepository.CheckPatientsEntity(patientId, entityId, status);
+        public async Task<bool> CheckPatientsEntity(ulong patientId, RENRILIOId entityId, RENRILIODataStatus? status = null) => await _renrilioRecordsRepository.CheckPatientsEntity(patientId, entityId, status);
 
         public async Task<IEnumerable<RENRILIORecord>> GetPatientMask(ulong patientId, DateTime timestamp, bool feelProtos = false, bool headerOnly = false)
         {
@@ -39,7 +39,7 @@ namespace RENRILIO.CoreLib.Services
             {
                 _logger?.LogDebug(id, "{patientId} {timestamp} {feelProtos} {headerOnly}", patientId, timestamp, feelProtos, headerOnly);
                 // headerOnly picks the repository function that returns headers only.
-                return await _renriLioRecordsRepository.GetPatientMask(patientId, timestamp, headerOnly ? GetPatientMaskFuncNames.get_pat_mask_router_headers : GetPatientMaskFuncNames.get_pat_mask_router, feelProtos);
+                return await _renrilioRecordsRepository.GetPatientMask(patientId, timestamp, headerOnly ? GetPatientMaskFuncNames.get_pat_mask_router_headers : GetPatientMaskFuncNames.get_pat_mask_router, feelProtos);
             }
             catch (Exception ex)
             {
@@ -69,7 +69,7 @@ namespace RENRILIO.CoreLib.Services
             try
             {
                 _logger?.LogDebug(id, "{patientId} {status} {feelProtos} {entity}", patientId, status, feelProtos, entity);
-                return await _renriLioRecordsRepository.GetPatientsRecordsByStatusAndEntity(patientId, status, entity, GetRecordsForPatientsFuncNames.get_pat_status_entity, feelProtos);
+                return await _renrilioRecordsRepository.GetPatientsRecordsByStatusAndEntity(patientId, status, entity, GetRecordsForPatientsFuncNames.get_pat_status_entity, feelProtos);
             }
             catch (Exception ex)
             {
@@ -83,7 +83,7 @@ namespace RENRILIO.CoreLib.Services
             try
             {
                 _logger?.LogDebug(id, "{headerId} {feelProtos}", headerId, feelProtos);
-                return await _renriLioRecordsRepository.GetRecordsById(headerId, GetRecordsByIdFuncNames.get_records_by_header_id, feelProtos);
+                return await _renrilioRecordsRepository.GetRecordsById(headerId, GetRecordsByIdFuncNames.get_records_by_header_id, feelProtos);
             }
             catch (Exception ex)
             {
@@ -99,7 +99,7 @@ namespace RENRILIO.CoreLib.Services
                 _logger?.LogDebug(eventId, "{id} {feelProtos}", id, feelProtos);
                 // Takes the first match. If nothing matches, indexing the empty list throws, and
                 // the error is logged and rethrown.
-                return (await _renriLioRecordsRepository.GetRecordsById(id, GetRecordsByIdFuncNames.get_record_by_id, feelProtos)).ToList()[0];
+                return (await _renrilioRecordsRepository.GetRecordsById(id, GetRecordsByIdFuncNames.get_record_by_id, feelProtos)).ToList()[0];
             }
             catch (Exception ex)
             {
@@ -108,13 +108,13 @@ namespace RENRILIO.CoreLib.Services
             }
         }
         public async Task<IEnumerable<RENRILIORecord>> GetPatientsData(ulong patientId, ulong entity, RENRILIODataStatus? status = null, bool feelProtos = false) =>
-            await _renriLioRecordsRepository.GetPatientsRecordsByStatusAndEntity(patientId, status, entity, GetRecordsForPatientsFuncNames.get_pat_status_entity, feelProtos);
+            await _renrilioRecordsRepository.GetPatientsRecordsByStatusAndEntity(patientId, status, entity, GetRecordsForPatientsFuncNames.get_pat_status_entity, feelProtos);
 
         public async Task<IEnumerable<RENRILIORecord>> GetPatientRecordsByPeriod(ulong patientId, DateTime? minTime, DateTime? maxTime, int? limit = null, int? skip = null, bool feelProtos = false, bool headerOnly = false) =>
-          await _renriLioRecordsRepository.GetPatientRecordsForPeriod(patientId, minTime, maxTime, limit, skip, feelProtos, headerOnly);
+          await _renrilioRecordsRepository.GetPatientRecordsForPeriod(patientId, minTime, maxTime, limit, skip, feelProtos, headerOnly);
 
         public async Task<IEnumerable<RENRILIORecord>> GetPatientsActiveRecords(ulong patientId, bool feelProtos = false, bool headerOnly = false) =>
-            await _renriLioRecordsRepository.GetPatientsActiveRecords(patientId, feelProtos, headerOnly);
+            await _renrilioRecordsRepository.GetPatientsActiveRecords(patientId, feelProtos, headerOnly);
 
         public async Task<List<RENRILIORecord>> GetRecordsByHeaderExtended(RENRILIOId headerId, GetRecordsByHeaderIdMeasurer measurerConfig = null)
         {
@@ -165,7 +165,7 @@ namespace RENRILIO.CoreLib.Services
         }
         public async Task<List<RENRILIORecord>> GetRecordsByFilter(Filter filter)
         {
-            var records = await _renriLioRecordsRepository.GetRecordsByFilter(filter.GetMainFilter(true), filter.Limit, filter.Skip, filter.Desc ? Sortings.RENRILIORecordDesc : Sortings.RENRILIORecordAsc);
+            var records = await _renrilioRecordsRepository.GetRecordsByFilter(filter.GetMainFilter(true), filter.Limit, filter.Skip, filter.Desc ? Sortings.RENRILIORecordDesc : Sortings.RENRILIORecordAsc);
 
             List<RENRILIOId> idsArray = records.Select(r => r.Id).ToList();
             List<RENRILIORecordStatusChangeLog> logs = new List<RENRILIORecordStatusChangeLog>();
@@ -174,7 +174,7 @@ namespace RENRILIO.CoreLib.Services
                 // Reads every change-log entry for the returned ids in a single query rather than
                 // one query per record. The newest entry for each record then overrides the Status
                 // and CancellationTime that were stored on it.
-                var tempLogs = await _renriLioRecordsRepository._mongoLogsCollection.Find(Builders<RENRILIORecordStatusChangeLog>.Filter.In(l => l.RecordId, idsArray)).ToListAsync();
+                var tempLogs = await _renrilioRecordsRepository._mongoLogsCollection.Find(Builders<RENRILIORecordStatusChangeLog>.Filter.In(l => l.RecordId, idsArray)).ToListAsync();
                 // When no log entries exist, the records are returned as they were stored.
                 if (tempLogs.Any())
                     logs.AddRange(tempLogs);
@@ -198,14 +198,14 @@ namespace RENRILIO.CoreLib.Services
         public async Task<List<RENRILIORecord.RENRILIORecordLite>> GetRecordsByFilterLite(FilterExtendedForLite filter)
         {
             List<RENRILIORecord.RENRILIORecordLite> res = new List<RENRILIORecord.RENRILIORecordLite>();
-            var rows = await _renriLioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).Sort(filter.Desc ? Sortings.RENRILIORecordRootGroupingUnwindedSortingDesc : Sortings.RENRILIORecordRootGroupingUnwindedSortingAsc).Skip(filter.Skip).Limit(filter.Limit).Project<RENRILIORecord.RENRILIORecordLite>(Builders<RENRILIORecord.RENRILIORecordLiteGroupingUnwinded>.Projection.Expression(r => r.Records)));
+            var rows = await _renrilioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renrilioRecordsRepository._mongoCollection).SetFinalStep(_renrilioRecordsRepository._mongoCollection, filter.LastStep).Sort(filter.Desc ? Sortings.RENRILIORecordRootGroupingUnwindedSortingDesc : Sortings.RENRILIORecordRootGroupingUnwindedSortingAsc).Skip(filter.Skip).Limit(filter.Limit).Project<RENRILIORecord.RENRILIORecordLite>(Builders<RENRILIORecord.RENRILIORecordLiteGroupingUnwinded>.Projection.Expression(r => r.Records)));
             // Unwound rows carry their id in IdForUnwind, and that value wins over Id. Rows where
             // both ids are empty are left out of the log lookup.
             var idsArray = rows.Where(t => !t.Id.IsEmpty || !t.IdForUnwind.IsEmpty).Select(r => { if (!r.IdForUnwind.IsEmpty) { return r.IdForUnwind; } else { return r.Id; } }).ToList();
             List<RENRILIORecordStatusChangeLog> logs = new List<RENRILIORecordStatusChangeLog>();
             if (idsArray.Any())
             {
-                var tempLogs = await _renriLioRecordsRepository._mongoLogsCollection.Find(Builders<RENRILIORecordStatusChangeLog>.Filter.In(l => l.RecordId, idsArray)).ToListAsync();
+                var tempLogs = await _renrilioRecordsRepository._mongoLogsCollection.Find(Builders<RENRILIORecordStatusChangeLog>.Filter.In(l => l.RecordId, idsArray)).ToListAsync();
                 if (tempLogs.Any())
                     logs.AddRange(tempLogs);
             }
@@ -241,7 +241,7 @@ namespace RENRILIO.CoreLib.Services
                 // Narrows the extra filter to those root ids. Because these records are appended
                 // after skip and limit, the result can be longer than filter.Limit.
                 req &= Builders<RENRILIORecord>.Filter.In(r => r.RootId, tempRootIds);
-                var assist = await _renriLioRecordsRepository.ExecuteAggregation(a =>
+                var assist = await _renrilioRecordsRepository.ExecuteAggregation(a =>
                 a.Match(req)
                 .Project<RENRILIORecord.RENRILIORecordLite>(Builders<RENRILIORecord>.Projection.Expression(r => new RENRILIORecord.RENRILIORecordLite()
                 {
@@ -288,13 +288,13 @@ namespace RENRILIO.CoreLib.Services
         {
             // Groups every row under one constant key to count them. An empty result yields no
             // group, so 0 is returned.
-            var groups = await _renriLioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).Group(r => 1, g => new RENRILIORecord.RENRILIORecordLookupByRootIdCountProjection { _id = 1, Count = g.Count() }));
+            var groups = await _renrilioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renrilioRecordsRepository._mongoCollection).SetFinalStep(_renrilioRecordsRepository._mongoCollection, filter.LastStep).Group(r => 1, g => new RENRILIORecord.RENRILIORecordLookupByRootIdCountProjection { _id = 1, Count = g.Count() }));
             return groups.Any() ? groups.First().Count : 0L;
         }
 
         public async Task<TimeChart> GetChartByFilterLite(FilterExtendedForLite filter, TimeIntegrationRectangleWidth rectangleWidth = TimeIntegrationRectangleWidth.Hour)
         {
-            var buckets = await _renriLioRecordsRepository.ExecuteAggregation<BsonDocument>(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).Group(GetFinalGrouping(rectangleWidth, AggregationExitType.RENRILIORecordLookupByRootIdUnwindProjection)));
+            var buckets = await _renrilioRecordsRepository.ExecuteAggregation<BsonDocument>(a => a.SetCommonAggregation(filter, _renrilioRecordsRepository._mongoCollection).SetFinalStep(_renrilioRecordsRepository._mongoCollection, filter.LastStep).Group(GetFinalGrouping(rectangleWidth, AggregationExitType.RENRILIORecordLookupByRootIdUnwindProjection)));
             // Groups whose _id is null are dropped, which means records with no CreationTime are
             // not charted. Each remaining key is the formatted date string built by
             // GetFinalGrouping. The key is parsed back to a DateTime, and the count is parsed to an
@@ -368,7 +368,7 @@ namespace RENRILIO.CoreLib.Services
 
         public async Task<StatResult> GetStatisticByFilterLite(FilterExtendedForLite filter, StatisticRequestType reqType = StatisticRequestType.CountEndIds)
         {
-            var res = await _renriLioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renriLioRecordsRepository._mongoCollection).SetFinalStep(_renriLioRecordsRepository._mongoCollection, filter.LastStep).SetFinalGrouping(reqType));
+            var res = await _renrilioRecordsRepository.ExecuteAggregation(a => a.SetCommonAggregation(filter, _renrilioRecordsRepository._mongoCollection).SetFinalStep(_renrilioRecordsRepository._mongoCollection, filter.LastStep).SetFinalGrouping(reqType));
             // Grouping by entity can produce a null Id. In that case the row's EndId is used as
             // the entity instead.
             return new StatResult { Result = res.Select(r => new StatElement { Entity = r.Id == null ? r.EndId : r.Id.Value, Value = r.Value1.GetValueOrDefault(), Count = r.Count }).ToList() };
@@ -381,7 +381,7 @@ namespace RENRILIO.CoreLib.Services
             // returned task.
             if (doctorsIds.Any() && entitiesForCount.Any() && startTime < endTime)
             {
-                return _renriLioRecordsRepository.GetDoctorsStatistic(doctorsIds, entitiesForCount, startTime, endTime);
+                return _renrilioRecordsRepository.GetDoctorsStatistic(doctorsIds, entitiesForCount, startTime, endTime);
             }
             else
             {
@@ -392,7 +392,7 @@ namespace RENRILIO.CoreLib.Services
 
         public async Task<List<(RENRILIOId el, bool result)>> CheckPatientsEntities(ulong patientId, IEnumerable<RENRILIOId> entitiesIds, RENRILIODataStatus? status)
         {
-            return await _renriLioRecordsRepository.CheckPatientsEntities(patientId, entitiesIds, status);
+            return await _renrilioRecordsRepository.CheckPatientsEntities(patientId, entitiesIds, status);
         }
 
         /// <summary>

@@ -24,12 +24,12 @@ namespace RENRILIO.CoreLib.Services
     /// </summary>
     public class RENRILIOWriter : IEMCWriter
     {
-        private readonly RENRILIORecordsRepository _renriLioRecordsRepository;
+        private readonly RENRILIORecordsRepository _renrilioRecordsRepository;
         private readonly ILogger<RENRILIOWriter> _logger;
 
         public RENRILIOWriter(RENRILIORecordsRepository repo, ILogger<RENRILIOWriter> logger)
         {
-            this._renriLioRecordsRepository = repo;
+            this._renrilioRecordsRepository = repo;
             this._logger = logger;
         }
 
@@ -65,7 +65,7 @@ namespace RENRILIO.CoreLib.Services
                 // writes nothing to it, so a duplicate-id failure throws with an empty message.
                 if (records.CheckRecords(stringBuilder) && records.CheckTreeStructure(stringBuilder) && records.CheckNoDoubledIds())
                 {
-                    await _renriLioRecordsRepository.AddRecords(records);
+                    await _renrilioRecordsRepository.AddRecords(records);
                 }
                 else
                 {
@@ -99,7 +99,7 @@ namespace RENRILIO.CoreLib.Services
                 // tree structure being checked.
                 if (records.CheckRecords(stringBuilder) && records.CheckNoHeaders(stringBuilder) && records.CheckNoDoubledIds())
                 {
-                    await _renriLioRecordsRepository.AddRecords(records);
+                    await _renrilioRecordsRepository.AddRecords(records);
                     return;
                 }
                 else
@@ -132,7 +132,7 @@ namespace RENRILIO.CoreLib.Services
                 {
                     // Passes false where CancelRecordsTrees passes true, and sets the status
                     // explicitly to Cancelled.
-                    await _renriLioRecordsRepository.Cancel(autor, false, RENRILIODataStatus.Cancelled, ids);
+                    await _renrilioRecordsRepository.Cancel(autor, false, RENRILIODataStatus.Cancelled, ids);
                 }
             }
             catch (Exception e)
@@ -154,7 +154,7 @@ namespace RENRILIO.CoreLib.Services
             var eventId = EvId.Get();
             try
             {
-                await _renriLioRecordsRepository.Cancel(records);
+                await _renrilioRecordsRepository.Cancel(records);
             }
             catch (Exception e)
             {
@@ -171,7 +171,7 @@ namespace RENRILIO.CoreLib.Services
             try
             {
                 // Unlike CancelRecords, an empty id list is still passed to the repository.
-                await _renriLioRecordsRepository.Cancel(autor, true, ids.ToArray());
+                await _renrilioRecordsRepository.Cancel(autor, true, ids.ToArray());
             }
             catch (Exception e)
             {
@@ -194,7 +194,7 @@ namespace RENRILIO.CoreLib.Services
                 {
                     // The final false selects replacement by record id; ReplaceRecordsByHeaderIds
                     // passes true for the same call.
-                    await _renriLioRecordsRepository.ReplaceRecords(records, ids, autor, newStatus, false);
+                    await _renrilioRecordsRepository.ReplaceRecords(records, ids, autor, newStatus, false);
                 }
                 else
                 {
@@ -226,7 +226,7 @@ namespace RENRILIO.CoreLib.Services
                 StringBuilder stringBuilder = new();
                 if (records.CheckNoDoubledIds() && records.CheckRecords(stringBuilder))
                 {
-                    await _renriLioRecordsRepository.ReplaceRecords(records, ids, autor, newStatus, true);
+                    await _renrilioRecordsRepository.ReplaceRecords(records, ids, autor, newStatus, true);
                 }
                 else
                 {

@@ -79,15 +79,15 @@ namespace RENRILIO.CoreLib.Utils
             var lengthBytes = BitConverter.GetBytes(checked((UInt16)bytesText.Length));
             // The layout is three header bytes and then the body; for "abc" that is 01 03 00 61 62
             // 63, six bytes in all.
-            var re = new byte[bytesText.Length + 3];
-            re[0] = 0x01;
-            re[1] = lengthBytes[0];
-            re[2] = lengthBytes[1];
+            var result = new byte[bytesText.Length + 3];
+            result[0] = 0x01;
+            result[1] = lengthBytes[0];
+            result[2] = lengthBytes[1];
 
             for (int i = 0; i < bytesText.Length; i++)
-                re[i + 3] = bytesText[i];
+                result[i + 3] = bytesText[i];
 
-            return re;
+            return result;
         }
 
     }

@@ -18,7 +18,6 @@ namespace RENRILIO.CoreLib.Services.Repositories
     /// </summary>
     public class BoxFactory : IBoxFactory
     {
-        readonly string _connectionString;
         readonly object _locker = new();
         readonly Box _box;
         private Task _reconnectingTask = Task.CompletedTask;
@@ -26,7 +25,6 @@ namespace RENRILIO.CoreLib.Services.Repositories
 
         public BoxFactory(string connectionString)
         {
-            _connectionString = connectionString;
             _box = new Box(new(connectionString));
             try
             {
