@@ -83,8 +83,8 @@ namespace RENRILIO.CoreLib.Services.Repositories
 
         /// <summary>
         /// Inserts all records into Mongo, but sends to Tarantool only those that are not Phantom
-        /// and whose Type is at most StartPointer. If no record is left for Tarantool, the box is not called
-        /// and only the Mongo transaction is committed.
+        /// and whose Type is at most StartPointer. If no record is left for Tarantool, the box is not
+        /// called and only the Mongo transaction is committed.
         /// </summary>
         internal virtual async Task AddRecords(IEnumerable<RENRILIORecord> records)
         {
@@ -111,10 +111,10 @@ namespace RENRILIO.CoreLib.Services.Repositories
 
                         if (recordsForTarantool.Any())
                         {
-                            // This applies a second filter on top of the Phantom one. Records with
-                            // Type above StartPointer stay in Mongo only. If the Phantom filter leaves
-                            // some records but all of them have Type above StartPointer, an empty
-                            // array is still sent.
+                            // This applies a second filter on top of the Phantom one. Records
+                            // with Type above StartPointer stay in Mongo only. If the Phantom
+                            // filter leaves some records but all of them have Type above
+                            // StartPointer, an empty array is still sent.
                             var tuple = TarantoolTuple.Create(recordsForTarantool.Where(r => r.Type <= RENRILIODataType.StartPointer).Select(item => item.GetTarantoolTuple()).ToArray());
                             var errors = await box.Call<TarantoolTuple<TarantoolTuple<TarantoolTuple<byte[], byte[], byte[], byte[], byte[], byte[]>, TarantoolTuple<UInt64, UInt64?, UInt64?, UInt64?, Double, Double, Double>, TarantoolTuple<Int64, long>, TarantoolTuple<Int64, byte[], long>, TarantoolTuple<UInt64?, double?, double?, double?, double?, byte[]>>[]>, TarantoolTuple<string>[]>(AddDataFuncNames.add_records.ToString(), tuple).ConfigureAwait(false);
                             // The Tarantool function returns a list of error strings. Any entry in
@@ -210,8 +210,8 @@ namespace RENRILIO.CoreLib.Services.Repositories
                         if (box == null) throw new Exception("Bad box!");
                         // The Tarantool function is chosen by byHeader to match how ids were
                         // interpreted for the logs. The time is sent both as raw ticks and in the
-                        // RENRILIORecord.GetTime form, and only records with Type at most StartPointer are
-                        // included.
+                        // RENRILIORecord.GetTime form, and only records with Type at most
+                        // StartPointer are included.
                         await box.Call
                             <TarantoolTuple<TarantoolTuple<TarantoolTuple<byte[], byte[], byte[], byte[], byte[], byte[]>, TarantoolTuple<UInt64, UInt64?, UInt64?, UInt64?, Double, Double, Double>, TarantoolTuple<Int64, long>, TarantoolTuple<Int64, byte[], long>, TarantoolTuple<UInt64?, double?, double?, double?, double?, byte[]>>[], byte[][], Int64, UInt64, Double, Int64?>>(
                             (byHeader ? ReplaceRecordsFuncNames.replace_records_by_headers : ReplaceRecordsFuncNames.replace_records).ToString(), TarantoolTuple.Create(records.Where(r => r.Type <= RENRILIODataType.StartPointer).Select(item => item.GetTarantoolTuple()).ToArray(), ids.Select(id => id.ToByteArray()).ToArray(), time.Ticks, autor, RENRILIORecord.GetTime(time), intStatus)).ConfigureAwait(false);
